@@ -3,7 +3,7 @@ using System.IO;
 using System.Text;
 using System.Reflection;
 using Autodesk.Revit.UI;
-using BelroVio.MaterialTree;
+using static BelroVio.MaterialTree;
 
 namespace BelroVio
 {

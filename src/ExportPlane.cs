@@ -503,13 +503,12 @@ namespace BelroVio
                 jobject.Add(s_SAxis, arc.Radius);
 
                 XYZ startpoint = arc.GetEndPoint(0);
-                // AngleTo is applied to the endpoint position vector, not to the offset from the
-                // centre. The value is measured from the origin.
-                double angle = arc.XDirection.AngleTo(startpoint);
+                // Measured at the centre, from the arc's X axis to the offset of the end point.
+                double angle = arc.XDirection.AngleTo(startpoint - arc.Center);
                 jobject.Add(s_StartAngle, angle);
 
                 XYZ endpoint = arc.GetEndPoint(1);
-                angle = arc.XDirection.AngleTo(endpoint);
+                angle = arc.XDirection.AngleTo(endpoint - arc.Center);
                 jobject.Add(s_EndAngle, angle);
 
                 {

@@ -4,11 +4,13 @@ using System.Collections.Generic;
 using BelroVio;
 namespace BelroVio
 {
+    public partial class MaterialTree
+    {
     /// <summary>
     /// Static table translating each appearance category's property names into the generic_ names;
     /// InitMaterialConverter must run before Convert or SchemaIndex.
     /// </summary>
-    class MaterialStringConverter
+    internal class MaterialStringConverter
     {
         static List<KeyValuePair<string, string>>[] _lst;
         static List<KeyValuePair<string, int>> _lstIndex;
@@ -37,15 +39,16 @@ namespace BelroVio
 
 
         /// <summary>
-        /// Matches by prefix in insertion order and returns the mapped slot, or -1 when no prefix
-        /// fits.
+        /// Matches by prefix and returns the mapped slot, or -1 when no prefix fits.
         /// </summary>
         static int SchemaIndex(string strSchema)
         {
-            // Because the first prefix found wins, "DecalAppearance..." matches "Decal" and
-            // resolves to slot 2, never slot 3; a longer name must be added before any shorter
-            // prefix of it to be reachable.
-            int ip = _lstIndex.FindIndex(st => strSchema.StartsWith(st.Key));
+            // The longest prefix wins, so "DecalAppearance..." resolves to slot 3 and not to
+            // "Decal"'s slot 2, and "MetallicPaint..." to slot 9 and not to "Metal"'s slot 8.
+            int ip = -1;
+            for (int i = 0; i < _lstIndex.Count; i++)
+                if (strSchema.StartsWith(_lstIndex[i].Key) && (ip == -1 || _lstIndex[i].Key.Length > _lstIndex[ip].Key.Length))
+                    ip = i;
             if (ip != -1)
                 ip = _lstIndex[ip].Value;
             return ip;
@@ -79,8 +82,8 @@ namespace BelroVio
                 , new KeyValuePair<string, string>("generic_self_illum_color_temperature", "concrete_self_illum_color_temperature")
                 , new KeyValuePair<string, string>("generic_self_illum_luminance", "concrete_self_illum_luminance")
                 , new KeyValuePair<string, string>("generic_bump_amount", "bump_amount")
-                , new KeyValuePair<string, string>("generic_bump_map", "concrete_color")
-                , new KeyValuePair<string, string>("generic_diffuse_map", "concrete_bump_map")
+                , new KeyValuePair<string, string>("generic_bump_map", "concrete_bump_map")
+                , new KeyValuePair<string, string>("generic_diffuse_map", "concrete_color")
                 , new KeyValuePair<string, string>("generic_transparency", "concrete_transparency") };
             _lstIndex.Add(new KeyValuePair<string, int>("Decal", 2));
             // Every Decal target is empty, so all lookups through this slot return an empty
@@ -273,5 +276,6 @@ namespace BelroVio
         private MaterialStringConverter()
         {
         }
+    }
     }
 }

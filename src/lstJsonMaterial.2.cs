@@ -303,7 +303,7 @@ namespace BelroVio
                     strImagePath = ExportUtility.GetImageRealPath(strAbsolutePath, ConfigString.JsonFileName);
                     if (string.IsNullOrEmpty(strImagePath)) return false;
 
-                    JProperty objMainImagePath = new JProperty(strKeyInJson, LstTextureMap.Add(strImagePath));
+                    JProperty objMainImagePath = new JProperty(strKeyInJson, DataCenter.texturemap.Add(strImagePath));
                     materialObj.Add(objMainImagePath);
                 }
                 else

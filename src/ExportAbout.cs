@@ -9,7 +9,7 @@ using Autodesk.Revit.UI;
 namespace BelroVio
 {
     [Transaction(TransactionMode.Manual), Regeneration(RegenerationOption.Manual)]
-    public class ExportVersion : IExternalCommand
+    public class ExportAbout : IExternalCommand, IExternalCommandAvailability
     {
         /// <summary>
         /// Shows the file and product version of this assembly and its location in a Revit task
@@ -29,6 +29,11 @@ namespace BelroVio
             td.FooterText = "<a href=\"http://www.vendor.example\">更多信息</a>";
             td.Show();
             return Result.Succeeded;
+        }
+
+        public bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories)
+        {
+            return true;
         }
     }
 }
