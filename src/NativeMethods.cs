@@ -39,7 +39,7 @@ namespace BelroVio
             string entry = lpKeyName + "=" + lpString;
             int index = FindKey(lines, lpAppName, lpKeyName, out int sectionEnd);
             if (index != -1)
-                lines[index] = entry;
+                lines[index] = lines[index].Substring(0, lines[index].IndexOf('=') + 1) + lpString;
             else if (sectionEnd != -1)
                 lines.Insert(sectionEnd, entry);
             else

@@ -42,6 +42,7 @@ namespace BelroVio.Tests
                 Assert.Equal("8_1", (string)components["Slab"]["id"]);
                 Assert.Equal("OST_PipeCurves", (string)components["Pipe"]["BuildInCategory"]);
                 Assert.Equal(new[] { 3048.0, 1524.0, 0.0 }, components["Table"]["matrix"].Skip(12).Take(3).Select(v => (double)v));
+                Assert.Null(components["Basic Wall"]["attribute"][ConfigString.ElementSolnoTecGroup]);
                 Assert.Equal("exterior", (string)components["Basic Wall"]["attribute"]["PG_IDENTITY_DATA"]["Comments"]);
                 Assert.Equal("2h", (string)components["Basic Wall"]["attribute"]["Type-PG_IDENTITY_DATA"]["Fire Rating"]);
                 Assert.Equal(200.0, (double)components["Basic Wall"]["attribute"]["CompoundStructure"]["0"]["Width"], 6);
@@ -51,6 +52,7 @@ namespace BelroVio.Tests
                 var positions = table["positions"].Select(v => (double)v).ToList();
                 Assert.Contains(Enumerable.Range(0, positions.Count / 3), i => Math.Abs(positions[3 * i] - 304.8) + Math.Abs(positions[3 * i + 1] - 304.8) + Math.Abs(positions[3 * i + 2] - 914.4) < 1e-6);
                 Assert.Equal(table["indices"].Count() / 3, table["materialIndices"].Count());
+                Assert.Equal(new[] { 0, 1 }, table["materialIndices"].Select(v => (int)v).Distinct());
 
                 var brick = ReadEntry(zip, "materials/materials-1.json")["materials"][(string)components["Basic Wall"]["material"][0]];
                 Assert.Equal("Brick", (string)brick["name"]);
