@@ -37,8 +37,6 @@ namespace Autodesk.Revit.DB
         public double AngleTo(XYZ o) => Math.Atan2(CrossProduct(o).GetLength(), DotProduct(o));
 
         public bool IsAlmostEqualTo(XYZ o) => (this - o).GetLength() < 1e-9;
-
-        public override string ToString() => $"({X}, {Y}, {Z})";
     }
 
     public class UV
@@ -126,7 +124,6 @@ namespace Autodesk.Revit.DB
     public class Line : Curve
     {
         private XYZ m_start, m_end;
-        public XYZ Origin => m_start;
         public XYZ Direction => (m_end - m_start).Normalize();
 
         public static Line CreateBound(XYZ start, XYZ end) => new Line { m_start = start, m_end = end };
