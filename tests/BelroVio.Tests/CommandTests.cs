@@ -75,7 +75,7 @@ namespace BelroVio.Tests
         }
 
         [Fact]
-        public void SettingsDialogWithoutIniContinuesCancelsOrCreatesTheDefaults()
+        public void SettingsDialogWithoutIniCancelsOrCreatesTheDefaults()
         {
             Host.WriteIni(null);
             Document doc = SampleModel.Build(Host.NewFolder());
