@@ -15,12 +15,6 @@ namespace BelroVio.Tests
     {
         public void Dispose() => Host.WriteIni(null);
 
-        private static JObject ReadEntry(ZipArchive zip, string name)
-        {
-            using (var reader = new StreamReader(zip.GetEntry(name).Open()))
-                return JObject.Parse(reader.ReadToEnd());
-        }
-
         [Fact]
         public void ExportZipsTheViewItsLinksRoomsPipesMaterialsTextureAndPlanView()
         {
@@ -37,7 +31,7 @@ namespace BelroVio.Tests
             using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(output, "SampleHouse.zip")))
             {
                 Assert.NotNull(zip.GetEntry("Texture/0.png"));
-                var components = ReadEntry(zip, "components/components-1.json")["components"].ToDictionary(c => (string)c["name"]);
+                var components = Host.ReadEntry(zip, "components/components-1.json")["components"].ToDictionary(c => (string)c["name"]);
                 Assert.Equal(new[] { "Basic Wall", "Table", "Slab", "Living 1", "Pipe" }, components.Keys);
                 Assert.Equal("8_1", (string)components["Slab"]["id"]);
                 Assert.Equal("OST_PipeCurves", (string)components["Pipe"]["BuildInCategory"]);
@@ -48,18 +42,18 @@ namespace BelroVio.Tests
                 Assert.Equal(200.0, (double)components["Basic Wall"]["attribute"]["CompoundStructure"]["0"]["Width"], 6);
 
                 // The vase is a nested instance: its points are moved into the table's space.
-                var table = ReadEntry(zip, "geometrie/geometrie-1.json")["geometries"][(string)components["Table"]["guid"]];
+                var table = Host.ReadEntry(zip, "geometrie/geometrie-1.json")["geometries"][(string)components["Table"]["guid"]];
                 var positions = table["positions"].Select(v => (double)v).ToList();
                 Assert.Contains(Enumerable.Range(0, positions.Count / 3), i => Math.Abs(positions[3 * i] - 304.8) + Math.Abs(positions[3 * i + 1] - 304.8) + Math.Abs(positions[3 * i + 2] - 914.4) < 1e-6);
                 Assert.Equal(table["indices"].Count() / 3, table["materialIndices"].Count());
                 Assert.Equal(new[] { 0, 1 }, table["materialIndices"].Select(v => (int)v).Distinct());
 
-                var brick = ReadEntry(zip, "materials/materials-1.json")["materials"][(string)components["Basic Wall"]["material"][0]];
+                var brick = Host.ReadEntry(zip, "materials/materials-1.json")["materials"][(string)components["Basic Wall"]["material"][0]];
                 Assert.Equal("Brick", (string)brick["name"]);
                 Assert.Equal("0.png", (string)brick["map"]);
                 Assert.Equal(0.5, (double)brick["mapScaleX"], 6);
 
-                var plan = ReadEntry(zip, "PlanViews/FloorPlan - Level 1.json");
+                var plan = Host.ReadEntry(zip, "PlanViews/FloorPlan - Level 1.json");
                 Assert.Equal(420.0, (double)plan["FileInfo"]["BoundBox"]["Max_X"]);
                 Assert.Equal("#994C33", (string)plan["Elements"]["5"]["1"]["G"]["Fill"][0]);
                 Assert.Single(zip.Entries, e => e.FullName.StartsWith("PlanViews/"));

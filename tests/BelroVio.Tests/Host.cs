@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Newtonsoft.Json.Linq;
 
 namespace BelroVio.Tests
 {
@@ -23,6 +25,12 @@ namespace BelroVio.Tests
             File.Delete(IniPath);
             if (jsonFilePath != null)
                 File.WriteAllText(IniPath, $"[UserData]\nJsonFilePath={jsonFilePath}\n[SystemData]\nFamilyParaPrelude=Type-\nAutodeskMaterialPath={materialPath}\n");
+        }
+
+        public static JObject ReadEntry(ZipArchive zip, string name)
+        {
+            using (var reader = new StreamReader(zip.GetEntry(name).Open()))
+                return JObject.Parse(reader.ReadToEnd());
         }
 
         public static string Run(IExternalCommand command, Document doc, string input, out Result result)

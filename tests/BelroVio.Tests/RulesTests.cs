@@ -174,11 +174,10 @@ namespace BelroVio.Tests
             Assert.Equal(Result.Succeeded, result);
             using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(folder, "out", "SampleHouse.zip")))
             {
-                JObject Read(string name) { using (var r = new StreamReader(zip.GetEntry(name).Open())) return JObject.Parse(r.ReadToEnd()); }
-                var names = Read("components/components-1.json")["components"].Select(c => (string)c["name"]).ToList();
+                var names = Host.ReadEntry(zip, "components/components-1.json")["components"].Select(c => (string)c["name"]).ToList();
                 Assert.Equal(2, names.Count(n => n == "Slab"));
                 Assert.Equal(1, names.Count(n => n == "Yard"));
-                var brick = Read("materials/materials-1.json")["materials"].Children<JProperty>().Single(p => (string)p.Value["name"] == "Brick").Value;
+                var brick = Host.ReadEntry(zip, "materials/materials-1.json")["materials"].Children<JProperty>().Single(p => (string)p.Value["name"] == "Brick").Value;
                 Assert.Equal(new[] { 0.6, 0.3, 0.2 }, brick["color"].Select(v => (double)v));
             }
         }
