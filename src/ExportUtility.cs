@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
@@ -11,7 +10,7 @@ namespace BelroVio
 {
     /// <summary>
     /// Unit conversions, number strings, paths and element attributes shared by the export.
-    /// Numbers are written and read in the invariant culture, separated by spaces.
+    /// Numbers are written and read in the current culture, as their readers parse them, separated by spaces.
     /// </summary>
     public static class ExportUtility
     {
@@ -27,7 +26,7 @@ namespace BelroVio
 
         public static string RealString(double dValue)
         {
-            return dValue.ToString(CultureInfo.InvariantCulture);
+            return dValue.ToString();
         }
 
         public static string GetDoubleListAsString(IList<double> lstValue)
@@ -47,7 +46,7 @@ namespace BelroVio
 
         public static double[] GetDoubleArray(string strValue)
         {
-            return strValue.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(st => double.Parse(st, CultureInfo.InvariantCulture)).ToArray();
+            return strValue.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(st => double.Parse(st)).ToArray();
         }
 
         /// <summary>

@@ -258,15 +258,15 @@ namespace BelroVio {
                 strSchemaKeyValuePair = material.GetChildsContent("texture_RealWorldOffsetX");
                 if (strSchemaKeyValuePair.Key == "texture_RealWorldOffsetX") {
                     double woffset = double.Parse(strSchemaKeyValuePair.Value);
-                    // Offsets are read in inches and written in millimetres.
-                    woffset = ExportUtility.Inches2mm(woffset);
+                    // Offsets are read in feet and written in millimetres.
+                    woffset = ExportUtility.Feet2mm(woffset);
                     var jp_mapOffsetX = new JProperty(strKeyInJson + "OffsetX", woffset);
                     materialObj.Add(jp_mapOffsetX);
                 }
                 strSchemaKeyValuePair = material.GetChildsContent("texture_RealWorldOffsetY");
                 if (strSchemaKeyValuePair.Key == "texture_RealWorldOffsetY") {
                     double hoffset = double.Parse(strSchemaKeyValuePair.Value);
-                    hoffset = ExportUtility.Inches2mm(hoffset);
+                    hoffset = ExportUtility.Feet2mm(hoffset);
                     var jp_mapOffsetY = new JProperty(strKeyInJson + "OffsetY", hoffset);
                     materialObj.Add(jp_mapOffsetY);
                 }

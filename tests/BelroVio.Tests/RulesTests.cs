@@ -47,22 +47,30 @@ namespace BelroVio.Tests
         }
 
         [Fact]
-        public void NumberStringsAreInvariantAndMatricesRunColumnByColumn()
+        public void NumberStringsFollowTheCurrentCultureAndMatricesRunColumnByColumn()
         {
+            string folder = Host.NewFolder();
+            Host.WriteIni(Path.Combine(folder, "out"));
+            Document doc = SampleModel.Build(folder);
             CultureInfo old = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
             try
             {
                 var transform = new Transform { BasisX = new XYZ(0, 1, 0), BasisY = new XYZ(-1, 0, 0), Origin = new XYZ(1.5, 2, 3) };
                 string matrix = ExportUtility.GetMatrixAsString(ref transform);
-                Assert.Equal("0 1 0 0 -1 0 0 0 0 0 1 0 1.5 2 3 1", matrix);
-                Assert.Equal(new[] { 1.5, 2, 3 }, ExportUtility.GetMatrixStringAsDoubleArray(matrix).Skip(12).Take(3));
-                Assert.Equal(new[] { 0.25, 1 }, ExportUtility.GetDoubleArray("0.25  1 "));
+                Assert.Equal(new[] { 0, 1, 0, 0, -1, 0, 0, 0, 0, 0, 1, 0, 1.5, 2, 3, 1 }, ExportUtility.GetMatrixStringAsDoubleArray(matrix));
                 Assert.Equal(0xFF8000, ExportUtility.ColorToInt(new Color(255, 128, 0)));
+
+                Host.Run(new ExportCmd(), doc, "", out Result result);
             }
             finally
             {
                 Thread.CurrentThread.CurrentCulture = old;
+            }
+            using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(folder, "out", "SampleHouse.zip")))
+            {
+                var pipe = Host.ReadEntry(zip, "components/components-1.json")["components"].Single(c => (string)c["name"] == "Pipe");
+                Assert.Equal(new[] { 0, 609.6, 2438.4, 6096, 670.56, 2499.36 }, pipe["minBoundary"].Concat(pipe["maxBoundary"]).Select(v => Math.Round((double)v, 6)));
             }
         }
 
@@ -126,7 +134,7 @@ namespace BelroVio.Tests
         }
 
         [Fact]
-        public void MaterialJsonTakesTheSchemaFromTheGenericPathAndPrefersTheSurfaceColour()
+        public void MaterialJsonTakesTheSchemaFromTheGenericPathPrefersTheSurfaceColourAndWritesOffsetsInMillimetres()
         {
             MaterialTree.MaterialStringConverter.InitMaterialConverter();
             var tree = new MaterialTree { Uid = "m" };
@@ -134,12 +142,20 @@ namespace BelroVio.Tests
             root.AddChild().SetKeyValue("ImplementationGeneric", "Mats\\Hardwood\\Generic.xml");
             root.AddChild().SetKeyValue("hardwood_color", "0.5 0.4 0.3 1");
             root.AddChild().SetKeyValue("SOLNOTEC_surceface_color", "1 0 0 1");
+            MaterialTree.Node bitmap = root.AddChild();
+            bitmap.SetKeyValue(MaterialTree.MaterialStringConverter.Convert("Hardwood", "generic_bump_map"), "");
+            bitmap = bitmap.AddChild();
+            bitmap.SetKeyValue("AssetSchema", "UnifiedBitmapSchema");
+            bitmap.AddChild().SetKeyValue("unifiedbitmap_Bitmap", typeof(LstJsonMaterial).Assembly.Location);
+            bitmap.AddChild().SetKeyValue("texture_RealWorldOffsetX", "0.5");
+            DataCenter.Init();
             Assert.Null(root.GetChildsContent("missing").Key);
 
             var json = new JObject();
             Assert.True(new LstJsonMaterial().RevitMaterial2JsonObject(tree, ref json));
             Assert.Equal(new[] { 1.0, 0, 0 }, json["color"].Select(v => (double)v));
             Assert.Equal(new[] { 0.5, 0.4, 0.3 }, json["specular"].Select(v => (double)v));
+            Assert.Equal(152.4, (double)json["aoMapOffsetX"], 6);
         }
 
         [Fact]
