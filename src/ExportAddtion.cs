@@ -193,8 +193,9 @@ namespace BelroVio
         }
 
         /// <summary>
-        /// Flattens nested geometry elements and instances into a list of non-empty solids. For
-        /// instances SymbolGeometry is used, so the instance transform is not applied here.
+        /// Flattens nested geometry elements and instances into a list of non-empty solids. An
+        /// instance's geometry is taken placed by its transform, so nested components keep their
+        /// positions.
         /// </summary>
         private static void ParseGeoObject(GeometryElement geometryElement, ref List<GeometryObject> geometryObjects)
         {
@@ -209,7 +210,7 @@ namespace BelroVio
                 }
                 else if (geoObjEnumerator.Current is GeometryInstance)
                 {
-                    ParseGeoObject((geoObjEnumerator.Current as GeometryInstance).SymbolGeometry, ref geometryObjects);
+                    ParseGeoObject((geoObjEnumerator.Current as GeometryInstance).GetInstanceGeometry(), ref geometryObjects);
                 }
                 else if (geoObjEnumerator.Current is Solid)
                 {
@@ -243,7 +244,7 @@ namespace BelroVio
                         if (doc.GetElement(elementId) is PipingSystemType pst)
                         {
                             var para = pst.get_Parameter(BuiltInParameter.MATERIAL_ASSET_PARAM);
-                            var ele1 = para.Element;
+                            var ele1 = para?.Element;
                             material = doc.GetElement(pst.MaterialId) as Material;
                         }
                     }

@@ -82,6 +82,8 @@ namespace BelroVio
         public void OnPolymesh(PolymeshTopology polymesh)
         {
             RevitElement eleData = m_StackRevitElement.Peek();
+            // Elements of the ignored category are walked with no data, and their meshes dropped.
+            if (eleData == null) return;
             m_exportDeacon.OnPolymesh(polymesh, ref eleData);
         }
 
@@ -98,6 +100,7 @@ namespace BelroVio
         public void OnMaterial(MaterialNode node)
         {
             RevitElement eleData = m_StackRevitElement.Peek();
+            if (eleData == null) return;
             m_exportDeacon.OnMaterial(node, ref eleData);
         }
 
@@ -119,6 +122,7 @@ namespace BelroVio
             ExportMonitor.UpdateFindedByAPIElementNum(m_exportDeacon.doc);
             ExportMonitor.RvtLinkId = node.GetSymbolId().IntegerValue.ToString();
             ExportMonitor.IsInLinkedFile = true;
+            ExportMonitor.LinkTransform = node.GetTransform();
             return RenderNodeAction.Proceed;
         }
 
@@ -136,6 +140,7 @@ namespace BelroVio
             m_exportDeacon.doc = m_docExporterOld;
             ExportMonitor.RvtLinkId = string.Empty;
             ExportMonitor.IsInLinkedFile = false;
+            ExportMonitor.LinkTransform = Transform.Identity;
         }
 
         public void OnLight(LightNode node) { }

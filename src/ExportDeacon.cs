@@ -33,7 +33,8 @@ namespace BelroVio
 
         /// <summary>
         /// Top of stack is the transform of the current first-level instance; the bottom identity
-        /// is what OnElementEnd reports when the element is not inside an instance.
+        /// is what OnElementEnd reports, after the link's placement, when the element is not inside
+        /// an instance.
         /// </summary>
         private Stack<Autodesk.Revit.DB.Transform> m_transformStack = null;
         /// <summary>
@@ -99,7 +100,8 @@ namespace BelroVio
             if (categoryId == ignoredCategoryId)
                 return false;
 
-            Transform currTransform = (Transform)m_transformStack.Peek();
+            // A linked element is placed by its link's transform as well.
+            Transform currTransform = ExportMonitor.LinkTransform.Multiply((Transform)m_transformStack.Peek());
             // When an instance has already written this key, Add may not replace it; the first
             // matrix written stays.
             revitEntire.ElementInfo.Add("LANBERENSolnotec", "LANBERENSolnotec_ElementMatrix", ExportUtility.GetMatrixAsString(ref currTransform));
@@ -132,7 +134,7 @@ namespace BelroVio
                 // so the instance transform is still on top.
                 if (ExportMonitor.ElementHasMesh)
                 {
-                    Transform currTransform = (Transform)m_transformStack.Peek();
+                    Transform currTransform = ExportMonitor.LinkTransform.Multiply((Transform)m_transformStack.Peek());
                     currTransform = ConvertTransform(currTransform, ref entire);
                 }
                 // Each Push in OnInstanceBegin is matched by exactly one Pop here at the same
@@ -217,7 +219,6 @@ namespace BelroVio
                 revitEntire.AddFace(new RevitElement.Face(V1, V2, V3, this.m_materialIndex));
             }
             //输出信息
-            this.m_materialIndex = -1;// 只应该使用一次
             ExportMonitor.IncFaceNum();
             ExportMonitor.IncMeshNum(listFacet.Count);
         }

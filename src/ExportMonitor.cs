@@ -32,6 +32,10 @@ namespace BelroVio
         public static string RvtLinkId { get; set; } = string.Empty;
         public static bool IsInLinkedFile { get; set; }
         /// <summary>
+        /// Where the link being walked is placed in the host; identity outside links.
+        /// </summary>
+        public static Transform LinkTransform { get; set; } = Transform.Identity;
+        /// <summary>
         /// 0 outside instances; 1 for the instance directly under the element.
         /// </summary>
         public static int InstanceLevelInElement { get; private set; }
@@ -45,6 +49,7 @@ namespace BelroVio
             IsRealisticVisualStyle = false;
             RvtLinkId = string.Empty;
             IsInLinkedFile = false;
+            LinkTransform = Transform.Identity;
             InstanceLevelInElement = 0;
             ElementHasMesh = false;
         }

@@ -141,7 +141,7 @@ namespace BelroVio
             {
                 string strDirectory = Path.GetDirectoryName(strFilePath);
                 // Leading '-' characters are trimmed from the JSON file name.
-                strFilePath = Path.GetFileNameWithoutExtension(strFilePath).TrimStart(new char[] { '-' });
+                strFilePath = Path.GetFileName(strFilePath).TrimStart(new char[] { '-' });
                 strFilePath = Path.Combine(strDirectory, strFilePath);
                 pElements.FlushData(strFilePath + ".json");                
             }

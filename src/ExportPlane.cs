@@ -141,9 +141,8 @@ namespace BelroVio
         }
 
         /// <summary>
-        /// Walks nested instances depth-first and flattens them into a single map. The entries use
-        /// symbol geometry, so coordinates stay in each symbol's own space and no instance
-        /// transform is applied.
+        /// Walks nested instances depth-first and flattens them into a single map. Each instance's
+        /// geometry is placed by its transform, so coordinates are in the model's space.
         /// </summary>
         private void DealGeoInstance(GeometryObject geoObject, ref JObject planeObj)
         {
@@ -154,7 +153,7 @@ namespace BelroVio
             // DealSingleObject.
             if (geoObject.GetType() == typeof(GeometryInstance))
             {
-                GeometryElement geometryElement = (geoObject as GeometryInstance).GetSymbolGeometry();
+                GeometryElement geometryElement = (geoObject as GeometryInstance).GetInstanceGeometry();
                 foreach (var geo in geometryElement)
                 {
                     DealGeoInstance(geo, ref planeObj);
@@ -468,8 +467,8 @@ namespace BelroVio
         }
 
         /// <summary>
-        /// Both angles are unsigned, in the range 0..π. Because of that, the "clockwise" flag is
-        /// needed to tell which way the arc runs.
+        /// Both angles run counter-clockwise seen from above, from the arc's X axis, in the range
+        /// 0..2π; the "clockwise" flag tells which way the arc runs from start to end.
         /// </summary>
         private JObject GetArc(Arc arc)
         {
@@ -504,26 +503,19 @@ namespace BelroVio
 
                 XYZ startpoint = arc.GetEndPoint(0);
                 // Measured at the centre, from the arc's X axis to the offset of the end point.
-                double angle = arc.XDirection.AngleTo(startpoint - arc.Center);
+                double angle = arc.XDirection.AngleOnPlaneTo(startpoint - arc.Center, XYZ.BasisZ);
                 jobject.Add(s_StartAngle, angle);
 
                 XYZ endpoint = arc.GetEndPoint(1);
-                angle = arc.XDirection.AngleTo(endpoint - arc.Center);
+                angle = arc.XDirection.AngleOnPlaneTo(endpoint - arc.Center, XYZ.BasisZ);
                 jobject.Add(s_EndAngle, angle);
 
                 {
                     bool blclockwish = false;
 
-                    // Projects both ends onto the arc's X axis through the centre. The direction
-                    // from the end to the start along that axis sets the flag. When the two
-                    // projections coincide, Normalize cannot give XDirection, so the flag comes
-                    // out true.
-                    Line unboundline = Line.CreateUnbound(arc.Center, arc.XDirection);
-                    startpoint = unboundline.Project(startpoint).XYZPoint;
-                    endpoint = unboundline.Project(endpoint).XYZPoint;
-                    if ((startpoint - endpoint).Normalize().IsAlmostEqualTo(arc.XDirection))
-                        blclockwish = false;
-                    else
+                    // The arc runs from start to end counter-clockwise around its normal, so seen
+                    // from above it runs clockwise when the normal points down.
+                    if (arc.Normal.Z < 0)
                         blclockwish = true;
 
                     jobject.Add(s_Clockwish, blclockwish);

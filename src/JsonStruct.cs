@@ -136,9 +136,9 @@ namespace BelroVio
             normals = new List<double>();
             foreach (XYZ normal in eleData.Normals)
             {
-                normals.Add(ExportUtility.Feet2mm(normal.X));
-                normals.Add(ExportUtility.Feet2mm(normal.Y));
-                normals.Add(ExportUtility.Feet2mm(normal.Z));
+                normals.Add(normal.X);
+                normals.Add(normal.Y);
+                normals.Add(normal.Z);
             }
 
             UVs = new List<double>();
@@ -169,8 +169,8 @@ namespace BelroVio
             materials = new List<double>();
 
             // Each material writes red, green, blue scaled to 0..1 and then transparency, e.g.
-            // colour 255,128,0 gives 1, 0.502, 0; a material without a colour writes only its
-            // transparency, which shifts the positions of later materials.
+            // colour 255,128,0 gives 1, 0.502, 0; a material without a colour writes -1 for each
+            // of the three, so every material takes four entries.
             foreach (RevitElement.Material revitMat in eleData.Materials)
             {
                 if (revitMat.color != null)
@@ -179,6 +179,8 @@ namespace BelroVio
                     materials.Add(revitMat.color.Green / 255.0);
                     materials.Add(revitMat.color.Blue / 255.0);
                 }
+                else
+                    materials.AddRange(new double[] { -1, -1, -1 });
                 materials.Add(revitMat.transparency);
             }
 

@@ -74,9 +74,10 @@ namespace BelroVio
                 //normals
                 normals = new List<double>();
                 foreach (XYZ p in eleData.Normals) {
-                    normals.Add(ExportUtility.Feet2mm(p.X));
-                    normals.Add(ExportUtility.Feet2mm(p.Y));
-                    normals.Add(ExportUtility.Feet2mm(p.Z));
+                    // Normals are unit vectors, so they are not scaled like positions.
+                    normals.Add(p.X);
+                    normals.Add(p.Y);
+                    normals.Add(p.Z);
                 }
                 UVs = new List<double>();
                 foreach (UV p in eleData.UVs) {

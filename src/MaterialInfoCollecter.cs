@@ -180,8 +180,8 @@ namespace BelroVio
                     break;
 
                 case Autodesk.Revit.DB.Visual.AssetPropertyType.AssetTypeDoubleArray4d44:
-                    Autodesk.Revit.DB.Visual.AssetPropertyDoubleArray4d aPDoubleArray4d44 = prop as Autodesk.Revit.DB.Visual.AssetPropertyDoubleArray4d;
-                    treeNode.SetKeyValue(aPDoubleArray4d44.Name, ExportUtility.GetDoubleListAsString(aPDoubleArray4d44.GetValueAsDoubles()));
+                    Autodesk.Revit.DB.Visual.AssetPropertyDoubleMatrix44 aPDoubleArray4d44 = prop as Autodesk.Revit.DB.Visual.AssetPropertyDoubleMatrix44;
+                    treeNode.SetKeyValue(aPDoubleArray4d44.Name, ExportUtility.GetDoubleArrayAsString(aPDoubleArray4d44.Value));
                     break;
 
                 case Autodesk.Revit.DB.Visual.AssetPropertyType.List:
@@ -212,11 +212,12 @@ namespace BelroVio
         }
 
         /// <summary>
-        /// Only reference-type properties are treated as nested assets to recurse into.
+        /// Only asset-type properties, such as connected sub-assets, are treated as nested assets to
+        /// recurse into.
         /// </summary>
         protected static bool IsAssest(Autodesk.Revit.DB.Visual.AssetPropertyType type)
         {
-            if (type == Autodesk.Revit.DB.Visual.AssetPropertyType.AssetTypeReference)
+            if (type == Autodesk.Revit.DB.Visual.AssetPropertyType.Asset)
             {
                 return true;
             }

@@ -68,10 +68,10 @@ namespace BelroVio
                 normals = new List<double>();
                 foreach (var nor in eleData.Normals)
                 {
-                    // Normals go through the same feet-to-mm scaling as positions.
-                    normals.Add(ExportUtility.Feet2mm(nor.X));
-                    normals.Add(ExportUtility.Feet2mm(nor.Y));
-                    normals.Add(ExportUtility.Feet2mm(nor.Z));
+                    // Normals are unit vectors, so they are not scaled like positions.
+                    normals.Add(nor.X);
+                    normals.Add(nor.Y);
+                    normals.Add(nor.Z);
                 }
 
                 UVs = new List<double>();

@@ -46,7 +46,9 @@ namespace BelroVio
         #region IDisposable Support
         public void Dispose()
         {
-            // After Dispose the inner list is null, so any further call on this object throws.
+            // After Dispose the inner list is null: Dispose again does nothing, and any other call
+            // on this object throws.
+            if (_list == null) return;
             _list.TrimExcess();
             Dispose(true);
             GC.SuppressFinalize(this);

@@ -121,12 +121,14 @@ namespace Autodesk.Revit.DB
     /// Walks a document the way a render export does: every non-type element with geometry, or a
     /// link, between OnElementBegin and OnElementEnd; a family instance's geometry inside
     /// OnInstanceBegin/OnInstanceEnd in its symbol's space; a link's document between OnLinkBegin
-    /// and OnLinkEnd; each solid face as OnMaterial then OnPolymesh.
+    /// and OnLinkEnd; each solid face as OnPolymesh, after OnMaterial when its material is not the
+    /// last one sent for the element.
     /// </summary>
     public class CustomExporter
     {
         private readonly Document m_document;
         private readonly IExportContext m_context;
+        private ElementId m_lastMaterialId;
 
         public CustomExporter(Document document, IExportContext context)
         {
@@ -150,6 +152,7 @@ namespace Autodesk.Revit.DB
                 if (m_context.IsCanceled()) return;
                 var link = element as RevitLinkInstance;
                 if (link == null && element.get_Geometry(options) == null) continue;
+                m_lastMaterialId = null;
                 if (m_context.OnElementBegin(element.Id) == RenderNodeAction.Proceed)
                 {
                     if (link != null)
@@ -185,8 +188,12 @@ namespace Autodesk.Revit.DB
                 {
                     foreach (Face face in solid.Faces)
                     {
-                        var material = document.GetElement(face.MaterialElementId) as Material ?? new Material();
-                        m_context.OnMaterial(new MaterialNode(face.MaterialElementId, material.Color, material.Transparency, material.Shininess));
+                        if (face.MaterialElementId != m_lastMaterialId)
+                        {
+                            m_lastMaterialId = face.MaterialElementId;
+                            var material = document.GetElement(face.MaterialElementId) as Material ?? new Material();
+                            m_context.OnMaterial(new MaterialNode(face.MaterialElementId, material.Color, material.Transparency, material.Shininess));
+                        }
                         m_context.OnPolymesh(new PolymeshTopology(face));
                     }
                 }

@@ -36,6 +36,14 @@ namespace Autodesk.Revit.DB
         /// <summary>The unsigned angle between the two vectors, from 0 to π.</summary>
         public double AngleTo(XYZ o) => Math.Atan2(CrossProduct(o).GetLength(), DotProduct(o));
 
+        /// <summary>The angle from this vector to the other, both projected onto the plane of normal, counter-clockwise around normal, from 0 to 2π.</summary>
+        public double AngleOnPlaneTo(XYZ o, XYZ normal)
+        {
+            XYZ n = normal.Normalize(), a = this - n * n.DotProduct(this), b = o - n * n.DotProduct(o);
+            double angle = Math.Atan2(n.DotProduct(a.CrossProduct(b)), a.DotProduct(b));
+            return angle < 0 ? angle + 2 * Math.PI : angle;
+        }
+
         public bool IsAlmostEqualTo(XYZ o) => (this - o).GetLength() < 1e-9;
     }
 
@@ -71,19 +79,29 @@ namespace Autodesk.Revit.DB
 
     public class IntersectionResult
     {
-        public XYZ XYZPoint { get; internal set; }
         public UV UVPoint { get; internal set; }
     }
 
     public abstract class GeometryObject
     {
         public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
+
+        /// <summary>A copy moved by the transform, with the same graphics style.</summary>
+        internal GeometryObject TransformedBy(Transform transform)
+        {
+            GeometryObject copy = Transformed(transform);
+            copy.GraphicsStyleId = GraphicsStyleId;
+            return copy;
+        }
+
+        protected abstract GeometryObject Transformed(Transform transform);
     }
 
     public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
     {
         private readonly List<GeometryObject> m_objects;
         public GeometryElement(params GeometryObject[] objects) { m_objects = objects.ToList(); }
+        protected override GeometryObject Transformed(Transform transform) => new GeometryElement(m_objects.Select(o => o.TransformedBy(transform)).ToArray());
         public IEnumerator<GeometryObject> GetEnumerator() => m_objects.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -98,13 +116,16 @@ namespace Autodesk.Revit.DB
         }
         public GeometryElement SymbolGeometry { get; }
         public Transform Transform { get; }
-        public GeometryElement GetSymbolGeometry() => SymbolGeometry;
+        /// <summary>The symbol's geometry placed by Transform, in the space that holds this instance.</summary>
+        public GeometryElement GetInstanceGeometry() => (GeometryElement)SymbolGeometry.TransformedBy(Transform);
+        protected override GeometryObject Transformed(Transform transform) => new GeometryInstance(SymbolGeometry, transform.Multiply(Transform));
     }
 
     public class Point : GeometryObject
     {
         public XYZ Coord { get; private set; }
         public static Point Create(XYZ coord) => new Point { Coord = coord };
+        protected override GeometryObject Transformed(Transform transform) => Create(transform.OfPoint(Coord));
     }
 
     public class PolyLine : GeometryObject
@@ -112,6 +133,7 @@ namespace Autodesk.Revit.DB
         private IList<XYZ> m_points;
         public static PolyLine Create(IList<XYZ> points) => new PolyLine { m_points = points.ToList() };
         public IList<XYZ> GetCoordinates() => m_points.ToList();
+        protected override GeometryObject Transformed(Transform transform) => Create(m_points.Select(transform.OfPoint).ToList());
     }
 
     public abstract class Curve : GeometryObject
@@ -124,20 +146,11 @@ namespace Autodesk.Revit.DB
     public class Line : Curve
     {
         private XYZ m_start, m_end;
-        public XYZ Direction => (m_end - m_start).Normalize();
 
         public static Line CreateBound(XYZ start, XYZ end) => new Line { m_start = start, m_end = end };
-        public static Line CreateUnbound(XYZ origin, XYZ direction) => new Line { m_start = origin, m_end = origin + direction, IsBound = false };
 
         public override XYZ GetEndPoint(int index) => index == 0 ? m_start : m_end;
-
-        /// <summary>The nearest point of the line; a bound line keeps it between its ends.</summary>
-        public IntersectionResult Project(XYZ point)
-        {
-            double t = (point - m_start).DotProduct(Direction);
-            if (IsBound) t = Math.Max(0, Math.Min((m_end - m_start).GetLength(), t));
-            return new IntersectionResult { XYZPoint = m_start + Direction * t };
-        }
+        protected override GeometryObject Transformed(Transform transform) => new Line { m_start = transform.OfPoint(m_start), m_end = transform.OfPoint(m_end), IsBound = IsBound };
     }
 
     /// <summary>A circular arc from StartAngle to EndAngle, measured from XDirection towards YDirection.</summary>
@@ -147,6 +160,8 @@ namespace Autodesk.Revit.DB
         public double Radius { get; private set; }
         public XYZ XDirection { get; private set; }
         public XYZ YDirection { get; private set; }
+        /// <summary>The arc runs counter-clockwise around it from start to end.</summary>
+        public XYZ Normal => XDirection.CrossProduct(YDirection);
         private double m_start, m_end;
 
         public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis)
@@ -157,6 +172,9 @@ namespace Autodesk.Revit.DB
             double angle = index == 0 ? m_start : m_end;
             return Center + XDirection * (Radius * Math.Cos(angle)) + YDirection * (Radius * Math.Sin(angle));
         }
+
+        protected override GeometryObject Transformed(Transform transform)
+            => new Arc { Center = transform.OfPoint(Center), Radius = Radius, m_start = m_start, m_end = m_end, XDirection = transform.OfVector(XDirection), YDirection = transform.OfVector(YDirection), IsBound = IsBound };
     }
 
     public class Ellipse : Curve
@@ -176,6 +194,9 @@ namespace Autodesk.Revit.DB
             double t = index == 0 ? m_start : m_end;
             return Center + XDirection * (RadiusX * Math.Cos(t)) + YDirection * (RadiusY * Math.Sin(t));
         }
+
+        protected override GeometryObject Transformed(Transform transform)
+            => CreateCurve(transform.OfPoint(Center), RadiusX, RadiusY, transform.OfVector(XDirection), transform.OfVector(YDirection), m_start, m_end);
     }
 
     public class DoubleArray : List<double>
@@ -196,9 +217,14 @@ namespace Autodesk.Revit.DB
             => new NurbSpline { Degree = degree, Knots = new DoubleArray(knots), CtrlPoints = controlPoints.ToList(), Weights = new DoubleArray(weights) };
 
         public override XYZ GetEndPoint(int index) => index == 0 ? CtrlPoints[0] : CtrlPoints[CtrlPoints.Count - 1];
+        protected override GeometryObject Transformed(Transform transform) => CreateCurve(Degree, Knots, CtrlPoints.Select(transform.OfPoint).ToList(), Weights);
     }
 
-    public class Edge : GeometryObject { }
+    /// <summary>An edge of no known shape; moving it changes nothing the stand-in holds.</summary>
+    public class Edge : GeometryObject
+    {
+        protected override GeometryObject Transformed(Transform transform) => new Edge();
+    }
 
     public class EdgeArray : List<Edge>
     {
@@ -261,6 +287,7 @@ namespace Autodesk.Revit.DB
         internal override IList<XYZ> Boundary => m_corners;
 
         public override XYZ ComputeNormal(UV point) => FaceNormal;
+        protected override GeometryObject Transformed(Transform transform) => new PlanarFace(m_corners.Select(transform.OfPoint).ToList(), MaterialElementId);
 
         /// <summary>A fan from the first corner: n corners give n - 2 triangles over the same n vertices.</summary>
         public override Mesh Triangulate(double levelOfDetail)
@@ -281,7 +308,7 @@ namespace Autodesk.Revit.DB
                 double bu = b.DotProduct(XVector), bv = b.DotProduct(YVector);
                 if ((bu - au) * (uv.V - av) - (bv - av) * (uv.U - au) < -1e-9) return null;
             }
-            return new IntersectionResult { UVPoint = uv, XYZPoint = Origin + XVector * uv.U + YVector * uv.V };
+            return new IntersectionResult { UVPoint = uv };
         }
     }
 
@@ -306,6 +333,7 @@ namespace Autodesk.Revit.DB
         }
         public FaceArray Faces { get; }
         public EdgeArray Edges { get; }
+        protected override GeometryObject Transformed(Transform transform) => new Solid(Faces.Select(f => (Face)f.TransformedBy(transform)));
     }
 
     public class Options

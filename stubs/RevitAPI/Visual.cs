@@ -12,7 +12,7 @@ namespace Autodesk.Revit.DB.Visual
     {
         Unknown, Boolean, Integer, List, APT_UI,
         AssetTypeDistance, AssetTypeDouble, AssetTypeDoubleArray2d, AssetTypeDoubleArray3d,
-        AssetTypeDoubleArray4d, AssetTypeDoubleArray4d44, AssetTypeString, AssetTypeReference
+        AssetTypeDoubleArray4d, AssetTypeDoubleArray4d44, AssetTypeString, Asset
     }
 
     public class AssetProperty
@@ -30,7 +30,7 @@ namespace Autodesk.Revit.DB.Visual
     public class Asset : AssetProperty
     {
         private readonly List<AssetProperty> m_properties;
-        public Asset(string name, string libraryName, params AssetProperty[] properties) : base(name, AssetPropertyType.AssetTypeReference)
+        public Asset(string name, string libraryName, params AssetProperty[] properties) : base(name, AssetPropertyType.Asset)
         {
             LibraryName = libraryName;
             m_properties = properties.ToList();
@@ -104,6 +104,13 @@ namespace Autodesk.Revit.DB.Visual
             m_values = new[] { r, g, b, a };
         }
         public IList<double> GetValueAsDoubles() => m_values.ToList();
+    }
+
+    /// <summary>A 4x4 matrix, such as a texture's transform: its 16 values.</summary>
+    public class AssetPropertyDoubleMatrix44 : AssetProperty
+    {
+        public AssetPropertyDoubleMatrix44(string name, params double[] values) : base(name, AssetPropertyType.AssetTypeDoubleArray4d44) { Value = new DoubleArray(values); }
+        public DoubleArray Value { get; }
     }
 
     public class AssetPropertyList : AssetProperty

@@ -47,6 +47,7 @@ namespace BelroVio.Tests
                 Assert.Contains(Enumerable.Range(0, positions.Count / 3), i => Math.Abs(positions[3 * i] - 304.8) + Math.Abs(positions[3 * i + 1] - 304.8) + Math.Abs(positions[3 * i + 2] - 914.4) < 1e-6);
                 Assert.Equal(table["indices"].Count() / 3, table["materialIndices"].Count());
                 Assert.Equal(new[] { 0, 1 }, table["materialIndices"].Select(v => (int)v).Distinct());
+                Assert.All(table["normals"], v => Assert.InRange((double)v, -1, 1));
 
                 var brick = Host.ReadEntry(zip, "materials/materials-1.json")["materials"][(string)components["Basic Wall"]["material"][0]];
                 Assert.Equal("Brick", (string)brick["name"]);

@@ -8,6 +8,8 @@ using System.Text;
 using System.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.DB.Visual;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
 using RevitHost;
@@ -175,14 +177,14 @@ namespace BelroVio.Tests
         }
 
         [Fact]
-        public void LinkPlacedTwiceExportsItsRoomsOnceAndRealisticStyleTakesTheAppearanceColour()
+        public void LinkPlacedTwiceIsPlacedByEachTransformAndExportsItsRoomsOnceAndRealisticStyleTakesTheAppearanceColour()
         {
             string folder = Host.NewFolder();
             Host.WriteIni(Path.Combine(folder, "out"));
             Document doc = SampleModel.Build(folder);
             var link = new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance)).ToElements().Cast<RevitLinkInstance>().Single();
             link.GetLinkDocument().Add(new Room { Name = "Yard", Category = new Category((int)BuiltInCategory.OST_Rooms, "Rooms"), Location = new LocationPoint(XYZ.Zero), Geometry = new GeometryElement(SampleModel.Box(XYZ.Zero, new XYZ(1, 1, 1), ElementId.InvalidElementId)) });
-            doc.Add(new RevitLinkInstance { Name = "Site.rvt", Category = link.Category, TypeId = link.TypeId, LinkDocument = link.GetLinkDocument() });
+            doc.Add(new RevitLinkInstance { Name = "Site.rvt", Category = link.Category, TypeId = link.TypeId, LinkDocument = link.GetLinkDocument(), Transform = Transform.CreateTranslation(new XYZ(100, 0, 0)) });
             ((View)doc.ActiveView).DisplayStyle = DisplayStyle.Realistic;
 
             Host.Run(new ExportCmd(), doc, "", out Result result);
@@ -190,8 +192,9 @@ namespace BelroVio.Tests
             Assert.Equal(Result.Succeeded, result);
             using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(folder, "out", "SampleHouse.zip")))
             {
-                var names = Host.ReadEntry(zip, "components/components-1.json")["components"].Select(c => (string)c["name"]).ToList();
-                Assert.Equal(2, names.Count(n => n == "Slab"));
+                var components = Host.ReadEntry(zip, "components/components-1.json")["components"];
+                var names = components.Select(c => (string)c["name"]).ToList();
+                Assert.Equal(new[] { 0, 30480.0 }, components.Where(c => (string)c["name"] == "Slab").Select(c => (double)c["matrix"][12]));
                 Assert.Equal(1, names.Count(n => n == "Yard"));
                 var brick = Host.ReadEntry(zip, "materials/materials-1.json")["materials"].Children<JProperty>().Single(p => (string)p.Value["name"] == "Brick").Value;
                 Assert.Equal(new[] { 0.6, 0.3, 0.2 }, brick["color"].Select(v => (double)v));
@@ -199,7 +202,36 @@ namespace BelroVio.Tests
         }
 
         [Fact]
-        public void Dwg2SvgWritesPointsEllipsesSplinesAndUnknownCurves()
+        public void ExportGoesPastPipeSystemsWithoutTheMaterialParameterMatrixAssetsAndLinkCategoryMeshesAndKeepsNestedPlacementsAndDottedViewNames()
+        {
+            string folder = Host.NewFolder();
+            Host.WriteIni(Path.Combine(folder, "out"));
+            Document doc = SampleModel.Build(folder);
+            var asset = doc.Add(new AppearanceAssetElement(new Asset("GenericSchema", "", new AssetPropertyDoubleMatrix44("texture_Transform", 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1))));
+            var tile = doc.Add(new Material { Name = "Tile", AppearanceAssetId = asset.Id });
+            var system = doc.Add(new MEPSystem { TypeId = doc.Add(new PipingSystemType { MaterialId = tile.Id }).Id });
+            var raised = new GeometryInstance(new GeometryElement(SampleModel.Box(XYZ.Zero, new XYZ(1, 1, 1), ElementId.InvalidElementId)), Transform.CreateTranslation(new XYZ(0, 0, 20)));
+            doc.Add(new Pipe { Name = "Pipe 2", Category = new Category((int)BuiltInCategory.OST_PipeCurves, "Pipes"), MEPSystem = system, Geometry = new GeometryElement(raised) });
+            doc.Add(new Element { Name = "Link Box", Category = new Category((int)BuiltInCategory.OST_RvtLinks, "RVT Links"), Geometry = new GeometryElement(SampleModel.Box(XYZ.Zero, new XYZ(1, 1, 1), ElementId.InvalidElementId)) });
+            doc.Add(new ViewPlan { Name = "Level 1.5" });
+
+            Host.Run(new ExportCmd(), doc, "", out Result result);
+
+            Assert.Equal(Result.Succeeded, result);
+            using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(folder, "out", "SampleHouse.zip")))
+            {
+                var components = Host.ReadEntry(zip, "components/components-1.json")["components"].ToDictionary(c => (string)c["name"]);
+                Assert.DoesNotContain("Link Box", components.Keys);
+                var pipe = Host.ReadEntry(zip, "geometrie/geometrie-1.json")["geometries"][(string)components["Pipe 2"]["guid"]];
+                Assert.Equal(6400.8, pipe["positions"].Select(v => (double)v).Max(), 6);
+                Assert.Equal("Tile", (string)Host.ReadEntry(zip, "materials/materials-1.json")["materials"][(string)components["Pipe 2"]["material"][0]]["name"]);
+                Assert.NotNull(zip.GetEntry("PlanViews/FloorPlan - Level 1.5.json"));
+                Assert.NotNull(zip.GetEntry("PlanViews/FloorPlan - Level 1.json"));
+            }
+        }
+
+        [Fact]
+        public void Dwg2SvgWritesPointsEllipsesSplinesUnknownCurvesAndPlacedArcsOfEitherDirection()
         {
             var doc = new Document("Drawing", "/drawing.rvt");
             var layer = new Category(7, "A-ANNO") { LineColor = new Color(1, 2, 3) };
@@ -208,7 +240,10 @@ namespace BelroVio.Tests
             point.GraphicsStyleId = style.Id;
             var ellipse = Ellipse.CreateCurve(new XYZ(0, 0, 0), 4, 2, XYZ.BasisX, XYZ.BasisY, 0, 1);
             var spline = NurbSpline.CreateCurve(1, new[] { 0.0, 0, 1, 1 }, new[] { XYZ.Zero, new XYZ(1, 1, 0) }, new[] { 1.0, 1 });
-            var import = doc.Add(new ImportInstance { Category = new Category(6, "drawing.dwg"), Geometry = new GeometryElement(point, ellipse, spline, new Edge()) });
+            // Both arcs run a quarter turn, the first counter-clockwise through the lower left,
+            // the second clockwise through the lower right; their block is placed at (10, 0, 0).
+            var arcs = new GeometryInstance(new GeometryElement(Arc.Create(XYZ.Zero, 1, Math.PI, 1.5 * Math.PI, XYZ.BasisX, XYZ.BasisY), Arc.Create(XYZ.Zero, 1, 0, Math.PI / 2, XYZ.BasisX, -1 * XYZ.BasisY)), Transform.CreateTranslation(new XYZ(10, 0, 0)));
+            var import = doc.Add(new ImportInstance { Category = new Category(6, "drawing.dwg"), Geometry = new GeometryElement(point, ellipse, spline, new Edge(), arcs) });
             import.Category.SubCategories.Add(layer);
 
             var json = new JObject();
@@ -223,6 +258,9 @@ namespace BelroVio.Tests
             Assert.Equal(new[] { 0.0, 0, 0, 1, 1, 0 }, geo["3"]["ctrlpoints"].Select(v => (double)v));
             Assert.Equal(4, geo["3"]["knots"].Count());
             Assert.Equal("unknow", (string)geo["4"]["type"]);
+            Assert.Equal(new[] { 10.0, 0, 0 }, geo["5"]["coord"].Select(v => (double)v));
+            Assert.Equal(new[] { Math.PI, 1.5 * Math.PI, 0, 1.5 * Math.PI }.Select(a => Math.Round(a, 9)), new[] { geo["5"], geo["6"] }.SelectMany(a => new[] { (double)a["startangle"], (double)a["endangle"] }).Select(a => Math.Round(a, 9)));
+            Assert.Equal(new[] { false, true }, new[] { geo["5"], geo["6"] }.Select(a => (bool)a["clockwise"]));
         }
     }
 }
