@@ -71,7 +71,7 @@ namespace BelroVio
                 foreach (Element ele in _eles)
                 {
                     // Unplaced rooms have no geometry and are skipped.
-                    if ((int) builtInCategory == (int) BuiltInCategory.OST_Rooms)
+                    if (builtInCategory == BuiltInCategory.OST_Rooms)
                     {
                         if (ExportUtility.IsRoomUnPlaced(ele as Room))
                             continue;
@@ -120,8 +120,7 @@ namespace BelroVio
 
         private RenderNodeAction OnInstanceBegin(EleInstanceNode node)
         {
-            RenderNodeAction instanceBegin = m_exportDeacon.OnInstanceBegin(node);
-            return instanceBegin;
+            return m_exportDeacon.OnInstanceBegin(node);
         }
 
         private void OnInstanceEnd(EleInstanceNode node)
@@ -143,7 +142,7 @@ namespace BelroVio
             {
                 if (IsInstance)
                 {
-                    geometry = IsInstance ? (ele as FamilyInstance).GetOriginalGeometry(m_expOpt) : ele.get_Geometry(m_expOpt);
+                    geometry = (ele as FamilyInstance).GetOriginalGeometry(m_expOpt);
                 }
             }
             catch (System.Exception)
@@ -243,8 +242,6 @@ namespace BelroVio
                         ElementId elementId = pipe.MEPSystem.GetTypeId();
                         if (doc.GetElement(elementId) is PipingSystemType pst)
                         {
-                            var para = pst.get_Parameter(BuiltInParameter.MATERIAL_ASSET_PARAM);
-                            var ele1 = para?.Element;
                             material = doc.GetElement(pst.MaterialId) as Material;
                         }
                     }

@@ -68,8 +68,7 @@ namespace BelroVio
         public RenderNodeAction OnInstanceBegin(InstanceNode node)
         {
             EleInstanceNode nd = new EleInstanceNode(node.GetSymbolId(), node.NodeName, node.GetTransform());
-            RenderNodeAction instanceBegin = m_exportDeacon.OnInstanceBegin(nd);
-            return instanceBegin;
+            return m_exportDeacon.OnInstanceBegin(nd);
         }
 
         public void OnInstanceEnd(InstanceNode node)

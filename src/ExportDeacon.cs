@@ -74,7 +74,7 @@ namespace BelroVio
             revitEntire = null;
             if (checkElement && (!ExportMonitor.IsNeedExport(element)))
                 return RenderNodeAction.Skip;
-            int categoryId = (element.Category==null)?0:(int) element.Category.GetHashCode();
+            int categoryId = (element.Category==null)?0:element.Category.GetHashCode();
             
             if (categoryId == ignoredCategoryId)
                 return RenderNodeAction.Proceed;
@@ -95,13 +95,13 @@ namespace BelroVio
         {
             if (checkElement && (!ExportMonitor.IsNeedExport(element)))
                 return false;
-            int categoryId = (element.Category == null) ? 0 : (int)element.Category.GetHashCode();
+            int categoryId = (element.Category == null) ? 0 : element.Category.GetHashCode();
             
             if (categoryId == ignoredCategoryId)
                 return false;
 
             // A linked element is placed by its link's transform as well.
-            Transform currTransform = ExportMonitor.LinkTransform.Multiply((Transform)m_transformStack.Peek());
+            Transform currTransform = ExportMonitor.LinkTransform.Multiply(m_transformStack.Peek());
             // When an instance has already written this key, Add may not replace it; the first
             // matrix written stays.
             revitEntire.ElementInfo.Add("LANBERENSolnotec", "LANBERENSolnotec_ElementMatrix", ExportUtility.GetMatrixAsString(ref currTransform));
@@ -111,8 +111,6 @@ namespace BelroVio
         
         public Autodesk.Revit.DB.RenderNodeAction OnInstanceBegin(EleInstanceNode node)
         {
-            Element nestedFamilySymbol = m_docExporter.GetElement(node.symbolId);
-            
             //输出信息
             ExportMonitor.BeginInstance();
             // Level 1 is the instance directly under the element: its transform becomes the
@@ -134,8 +132,8 @@ namespace BelroVio
                 // so the instance transform is still on top.
                 if (ExportMonitor.ElementHasMesh)
                 {
-                    Transform currTransform = ExportMonitor.LinkTransform.Multiply((Transform)m_transformStack.Peek());
-                    currTransform = ConvertTransform(currTransform, ref entire);
+                    Transform currTransform = ExportMonitor.LinkTransform.Multiply(m_transformStack.Peek());
+                    ConvertTransform(currTransform, ref entire);
                 }
                 // Each Push in OnInstanceBegin is matched by exactly one Pop here at the same
                 // level, keeping the identity at the bottom.
@@ -167,8 +165,8 @@ namespace BelroVio
             {
                 // Glossiness is fixed at 1 on this path because only the MaterialNode path
                 // provides a real value.
-                _OnMaterial(material.Id, (material as Material).Transparency
-                   , (material as Material).Color, 1, ref revitEntire);
+                _OnMaterial(material.Id, material.Transparency
+                   , material.Color, 1, ref revitEntire);
             }
         }
         #endregion ExporterIF methods implementation
@@ -278,8 +276,7 @@ namespace BelroVio
             }
             // The index is the element-local material slot from AddMaterialName, not the global
             // DataCenter index.
-            int _010index = revitEntire.AddMaterialName(strIndex);
-            m_materialIndex = _010index;
+            m_materialIndex = revitEntire.AddMaterialName(strIndex);
         }
         #endregion Tools
 

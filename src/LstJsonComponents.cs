@@ -95,18 +95,16 @@ namespace BelroVio {
                 // Six space-separated values: min X Y Z, then max X Y Z, in feet. TrimEnd stops a
                 // trailing space from giving an empty seventh entry.
                 string[] doubleParams = strValue.TrimEnd().Split(' ');
-                JArray _minBoundary = new JArray();
-                _minBoundary.Add(ExportUtility.Feet2mm(double.Parse(doubleParams[0])));
-                _minBoundary.Add(ExportUtility.Feet2mm(double.Parse(doubleParams[1])));
-                _minBoundary.Add(ExportUtility.Feet2mm(double.Parse(doubleParams[2])));
-                JArray minBoundary = _minBoundary;
+                JArray minBoundary = new JArray();
+                minBoundary.Add(ExportUtility.Feet2mm(double.Parse(doubleParams[0])));
+                minBoundary.Add(ExportUtility.Feet2mm(double.Parse(doubleParams[1])));
+                minBoundary.Add(ExportUtility.Feet2mm(double.Parse(doubleParams[2])));
                 componentObject.Add(new JProperty("minBoundary", minBoundary));
 
-                JArray _maxBoundary = new JArray();
-                _maxBoundary.Add(ExportUtility.Feet2mm(double.Parse(doubleParams[3])));
-                _maxBoundary.Add(ExportUtility.Feet2mm(double.Parse(doubleParams[4])));
-                _maxBoundary.Add(ExportUtility.Feet2mm(double.Parse(doubleParams[5])));
-                JArray maxBoundary = _maxBoundary;
+                JArray maxBoundary = new JArray();
+                maxBoundary.Add(ExportUtility.Feet2mm(double.Parse(doubleParams[3])));
+                maxBoundary.Add(ExportUtility.Feet2mm(double.Parse(doubleParams[4])));
+                maxBoundary.Add(ExportUtility.Feet2mm(double.Parse(doubleParams[5])));
                 componentObject.Add(new JProperty("maxBoundary", maxBoundary));
             }
             if (eleData.ElementInfo.RemoveAfterGet("LANBERENSolnotec", "LANBERENSolnotec_GroupMember", ref strValue)) {

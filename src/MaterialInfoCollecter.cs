@@ -199,7 +199,6 @@ namespace BelroVio
                         foreach (Autodesk.Revit.DB.Visual.AssetProperty aTempProperty in aProperties)
                         {
                             Autodesk.Revit.DB.Visual.AssetPropertyInteger aPInteger1 = aTempProperty as Autodesk.Revit.DB.Visual.AssetPropertyInteger;
-                            int temp = aPInteger1.Value;
                             treeNode.SetKeyValue(aPInteger1.Name, aPInteger1.Value.ToString());
                         }
                     }

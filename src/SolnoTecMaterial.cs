@@ -27,11 +27,7 @@ namespace BelroVio
                 // An unknown name gives -1 from FindIndex, which makes the indexer throw and so
                 // lands in the catch below.
                 int ip = (strAssestName == "") ? 0 : _lstMatreialItems.FindIndex(st => st.Key == strAssestName);
-                KeyValuePair<string, KeyValuePair<int, List<KeyValuePair<string, string>>>> ipKey;
-                ipKey = _lstMatreialItems[ip];
-                KeyValuePair<int, List<KeyValuePair<string, string>>> ipValue;
-                ipValue = ipKey.Value;
-                il = ipValue.Value;
+                il = _lstMatreialItems[ip].Value.Value;
 
 
 
@@ -50,14 +46,11 @@ namespace BelroVio
         {
             try
             {
-                KeyValuePair<string, string> ll = assest.Find(st => st.Key == strPorp);
-                return ll;
+                return assest.Find(st => st.Key == strPorp);
             }
             catch (Exception)
             {
-                KeyValuePair<string, string> ll;
-                ll = new KeyValuePair<string, string>() { };
-                return ll;
+                return new KeyValuePair<string, string>();
             }
         }
         /// <summary>
