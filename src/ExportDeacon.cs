@@ -18,7 +18,7 @@ namespace BelroVio
         /// Elements whose category hash equals this value are walked but get no RevitElement, and
         /// OnElementEnd returns false for them.
         /// </summary>
-        private const int ignoredCategoryId = -2001352;
+        private const int ignoredCategoryId = (int)BuiltInCategory.OST_RvtLinks;
 
         private Document m_docExporter;  // The Revit Document..
         public Autodesk.Revit.DB.Document doc

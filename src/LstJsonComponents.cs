@@ -32,7 +32,7 @@ namespace BelroVio {
 
             // When the batch is full it is written at once. If the write fails, the batch is kept
             // and every later Add tries again.
-            if (components.Count >= 10000) {
+            if (components.Count >= ConfigString.CompNumPerFile) {
                 FlushData();
             }
         }

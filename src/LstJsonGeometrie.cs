@@ -122,7 +122,7 @@ namespace BelroVio
         private int JsonFileNum;
 
         public LstJsonGeometrie() {
-            geometries = new List<_jsonElementGeometrie>(1000);
+            geometries = new List<_jsonElementGeometrie>(ConfigString.GeomNumPerFile);
             JsonFileNum = 1;
         }
 
@@ -141,8 +141,8 @@ namespace BelroVio
             // The offset is added before FlushData advances JsonFileNum, so the mesh that fills
             // the batch is numbered for the file it lands in. Example: second file, position 999
             // gives 1999.
-            if (index != -1) index += (JsonFileNum - 1) * 1000;
-            if (geometries.Count >= 1000) {
+            if (index != -1) index += (JsonFileNum - 1) * ConfigString.GeomNumPerFile;
+            if (geometries.Count >= ConfigString.GeomNumPerFile) {
                 FlushData();
             }
             return index;
@@ -152,7 +152,7 @@ namespace BelroVio
             JObject geometrys = new JObject();
             // Keys start at the same offset Add used, so key k in geometrie-N.json is the index
             // Add returned for that mesh.
-            int index = (JsonFileNum - 1) * 1000;
+            int index = (JsonFileNum - 1) * ConfigString.GeomNumPerFile;
             for (int i = 0; i < geometries.Count; ++i) {
                 JObject vert = new JObject();
                 RevitElement2JsonObject(geometries[i], ref vert);

@@ -30,7 +30,7 @@ namespace BelroVio {
         /// </summary>
         public string Add(MaterialTree solnoTecMaterial) {
             materials.Add(solnoTecMaterial);
-            if (materials.Count >= 10000) {
+            if (materials.Count >= ConfigString.MaterNumPerFile) {
                 FlushData();
             }
             return solnoTecMaterial.Uid;
@@ -309,7 +309,7 @@ namespace BelroVio {
             // Only the unflushed batch is searched. The position is made global by the file
             // offset. Example: the eighth material of the second file gives 10007.
             int index = materials.FindLastIndex(m => m.Uid == uid);
-            if (index != -1) index = (JsonFileNum - 1) * 10000 + index;
+            if (index != -1) index = (JsonFileNum - 1) * ConfigString.MaterNumPerFile + index;
             return index;
         }
 

@@ -33,7 +33,7 @@ namespace BelroVio
             components.Add(property);
             // At 10000 buffered entries the batch is written out and the buffer starts over, so
             // each file holds at most 10000 components.
-            if (components.Count >= 10000)
+            if (components.Count >= ConfigString.CompNumPerFile)
                 FlushData();
         }
 
