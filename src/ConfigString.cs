@@ -35,11 +35,11 @@ namespace BelroVio
         #region Extern FolderPath
 
         public const string CompressionName = ".zip";
-        public const string ComponentFloderName = "components";
-        public const string GeometrieFloderName = "geometrie";
-        public const string MaterialFloderName = "materials";
-        private const string TextureFloderName = "Texture";
-        private const string PlanViewFloderName = "PlanViews";
+        public const string ComponentFolderName = "components";
+        public const string GeometrieFolderName = "geometrie";
+        public const string MaterialFolderName = "materials";
+        private const string TextureFolderName = "Texture";
+        private const string PlanViewFolderName = "PlanViews";
 
         #endregion // Extern FolderPath
 
@@ -57,7 +57,7 @@ namespace BelroVio
         #region Family Define Name
 
         public const string SDefineNameTransparency = "SOLNOTEC_transparency";
-        public const string SDefineNameSurcefacecolor = "SOLNOTEC_surceface_color";
+        public const string SDefineNameSurfaceColor = "SOLNOTEC_surceface_color";
         public const string SDefineMaterialName = "SOLNOTEC_materialName";
         public const string SDefineMaterialId = "SOLNOTEC_materialId";
 
@@ -93,17 +93,17 @@ namespace BelroVio
         /// </summary>
         public static bool InitConfig()
         {
-            // temp output floder  
+            // temp output folder  
             DefaultMaterialLib = "1\\Mats";
             JsonFileName = "";
 
             // The new GUID keeps one run's output from mixing with another's.
             TmpOutputDir = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid().ToString());
-            ComponentDir = Directory.CreateDirectory(Path.Combine(TmpOutputDir, ComponentFloderName)).FullName;
-            GeometrieDir = Directory.CreateDirectory(Path.Combine(TmpOutputDir, GeometrieFloderName)).FullName;
-            MaterialDir = Directory.CreateDirectory(Path.Combine(TmpOutputDir, MaterialFloderName)).FullName;
-            TextureDir = Directory.CreateDirectory(Path.Combine(TmpOutputDir, TextureFloderName)).FullName;
-            PlanViewDir = Directory.CreateDirectory(Path.Combine(TmpOutputDir, PlanViewFloderName)).FullName;
+            ComponentDir = Directory.CreateDirectory(Path.Combine(TmpOutputDir, ComponentFolderName)).FullName;
+            GeometrieDir = Directory.CreateDirectory(Path.Combine(TmpOutputDir, GeometrieFolderName)).FullName;
+            MaterialDir = Directory.CreateDirectory(Path.Combine(TmpOutputDir, MaterialFolderName)).FullName;
+            TextureDir = Directory.CreateDirectory(Path.Combine(TmpOutputDir, TextureFolderName)).FullName;
+            PlanViewDir = Directory.CreateDirectory(Path.Combine(TmpOutputDir, PlanViewFolderName)).FullName;
 
             string strModulePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string strConfigPath = Path.Combine(strModulePath, ConfigFileName);

@@ -27,9 +27,9 @@ namespace BelroVio
             ConfigString.JsonFileName = doc.Title;
             ExportMonitor.Reset();
             ExportMonitor.IsRealisticVisualStyle = view.DisplayStyle == DisplayStyle.Realistic;
-            ExportMonitor.UpdateFindedByAPIElementNum(doc);
+            ExportMonitor.UpdateFoundByAPIElementNum(doc);
 
-            // ExportContext.Finish runs ExportAddtion and writes the files.
+            // ExportContext.Finish runs ExportAddition and writes the files.
             DataCenter.Init();
             CustomExporter exporter = new CustomExporter(doc, new ExportContext(new ExportDeacon(doc)));
             exporter.Export(view);

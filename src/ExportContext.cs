@@ -4,7 +4,7 @@ using Autodesk.Revit.DB;
 namespace BelroVio
 {
     /// <summary>
-    /// Receives the render export of the host model and its links, then runs ExportAddtion for the
+    /// Receives the render export of the host model and its links, then runs ExportAddition for the
     /// extra categories and flushes all data. Element data is kept on a stack that OnElementBegin
     /// pushes and OnElementEnd pops.
     /// </summary>
@@ -29,8 +29,8 @@ namespace BelroVio
         {
             // The extra categories have to be exported before the flush, or their data would be
             // left out of the files.
-            ExportAddtion exportAddtion = new ExportAddtion(m_exportDeacon.doc, m_exportDeacon);
-            exportAddtion.Export();
+            ExportAddition exportAddition = new ExportAddition(m_exportDeacon.doc, m_exportDeacon);
+            exportAddition.Export();
             
             // flush all export data.
             DataCenter.components.FlushData();
@@ -118,7 +118,7 @@ namespace BelroVio
 
             //to get element's geometry data in link document
             m_exportDeacon.doc = node.GetDocument();
-            ExportMonitor.UpdateFindedByAPIElementNum(m_exportDeacon.doc);
+            ExportMonitor.UpdateFoundByAPIElementNum(m_exportDeacon.doc);
             ExportMonitor.RvtLinkId = node.GetSymbolId().IntegerValue.ToString();
             ExportMonitor.IsInLinkedFile = true;
             ExportMonitor.LinkTransform = node.GetTransform();
@@ -131,8 +131,8 @@ namespace BelroVio
             // accepts its path, which avoids duplicates when a link is placed more than once.
             if (ExportMonitor.AddRevitLink(m_exportDeacon.doc.PathName))
             {
-                ExportAddtion exportAddtion = new ExportAddtion(m_exportDeacon.doc, m_exportDeacon);
-                exportAddtion.Export();
+                ExportAddition exportAddition = new ExportAddition(m_exportDeacon.doc, m_exportDeacon);
+                exportAddition.Export();
             }
             // The host document and link state are restored before the render export continues
             // with the host.

@@ -184,7 +184,7 @@ namespace BelroVio
                 revitEntire.ElementInfo.Get("LANBERENSolnotec", "LANBERENSolnotec_ElementMatrix", ref strOldvalue);
                 if(!strOldvalue.Equals(strValue))
                 {
-                    ExportMonitor.AddAddtionInfo("矩阵重复", "发现变换矩阵重复并且新旧矩阵不相同。");
+                    ExportMonitor.AddAdditionInfo("矩阵重复", "发现变换矩阵重复并且新旧矩阵不相同。");
                 }
             }
             return transform;
@@ -263,7 +263,7 @@ namespace BelroVio
             // global list once per key.
             if (-1 == (m_materialIndex = DataCenter.materials.MaterialIndex(strIndex)))
             {
-                MaterialInfoCollecter matInfoCollModelGenFile = new MaterialInfoCollecter(m_docExporter, MaterialId, strIndex);
+                MaterialInfoCollector matInfoCollModelGenFile = new MaterialInfoCollector(m_docExporter, MaterialId, strIndex);
                 matInfoCollModelGenFile.AddMaterialId(ExportUtility.GetMaterialId(MaterialId));
                 // Under the realistic visual style the surface color is left out and the
                 // appearance asset is used instead.

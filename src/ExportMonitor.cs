@@ -12,21 +12,21 @@ namespace BelroVio
     public static class ExportMonitor
     {
         /// <summary>
-        /// Categories that ExportAddtion exports from element geometry instead of the render walk.
+        /// Categories that ExportAddition exports from element geometry instead of the render walk.
         /// </summary>
-        public static readonly List<BuiltInCategory> lstElementAddtionExport = new List<BuiltInCategory>
+        public static readonly List<BuiltInCategory> lstElementAdditionExport = new List<BuiltInCategory>
         {
             BuiltInCategory.OST_Rooms,
             BuiltInCategory.OST_PipeCurves
         };
 
-        private static int s_findedByAPIElementNum;
+        private static int s_foundByAPIElementNum;
         private static int s_elementNum;
         private static int s_exportedElementNum;
         private static int s_faceNum;
         private static int s_meshNum;
         private static readonly List<string> s_lstRevitLinks = new List<string>();
-        private static readonly List<string> s_lstAddtionInfo = new List<string>();
+        private static readonly List<string> s_lstAdditionInfo = new List<string>();
 
         public static bool IsRealisticVisualStyle { get; set; }
         public static string RvtLinkId { get; set; } = string.Empty;
@@ -43,9 +43,9 @@ namespace BelroVio
 
         public static void Reset()
         {
-            s_findedByAPIElementNum = s_elementNum = s_exportedElementNum = s_faceNum = s_meshNum = 0;
+            s_foundByAPIElementNum = s_elementNum = s_exportedElementNum = s_faceNum = s_meshNum = 0;
             s_lstRevitLinks.Clear();
-            s_lstAddtionInfo.Clear();
+            s_lstAdditionInfo.Clear();
             IsRealisticVisualStyle = false;
             RvtLinkId = string.Empty;
             IsInLinkedFile = false;
@@ -55,12 +55,12 @@ namespace BelroVio
         }
 
         /// <summary>
-        /// False for the categories ExportAddtion exports, so they are not exported twice.
+        /// False for the categories ExportAddition exports, so they are not exported twice.
         /// </summary>
         public static bool IsNeedExport(Element element)
         {
             if (element.Category == null) return true;
-            return !lstElementAddtionExport.Contains((BuiltInCategory)element.Category.GetHashCode());
+            return !lstElementAdditionExport.Contains((BuiltInCategory)element.Category.GetHashCode());
         }
 
         public static void BeginElement()
@@ -103,25 +103,25 @@ namespace BelroVio
             return true;
         }
 
-        public static void UpdateFindedByAPIElementNum(Document doc)
+        public static void UpdateFoundByAPIElementNum(Document doc)
         {
-            s_findedByAPIElementNum += new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElements().Count;
+            s_foundByAPIElementNum += new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElements().Count;
         }
 
-        public static void AddAddtionInfo(string strTitle, string strInfo)
+        public static void AddAdditionInfo(string strTitle, string strInfo)
         {
-            s_lstAddtionInfo.Add(strTitle + "：" + strInfo);
+            s_lstAdditionInfo.Add(strTitle + "：" + strInfo);
         }
 
         public static string GetSummary()
         {
             StringBuilder summary = new StringBuilder();
-            summary.AppendLine("API找到的构件数：" + s_findedByAPIElementNum);
+            summary.AppendLine("API找到的构件数：" + s_foundByAPIElementNum);
             summary.AppendLine("遍历的构件数：" + s_elementNum);
             summary.AppendLine("导出的构件数：" + s_exportedElementNum);
             summary.AppendLine("导出的面数：" + s_faceNum);
             summary.AppendLine("导出的三角面数：" + s_meshNum);
-            foreach (string info in s_lstAddtionInfo.Distinct()) summary.AppendLine(info);
+            foreach (string info in s_lstAdditionInfo.Distinct()) summary.AppendLine(info);
             return summary.ToString();
         }
     }

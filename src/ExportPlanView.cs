@@ -122,7 +122,7 @@ namespace BelroVio
                 nLineCount = m_DwgExporter.GetEntityCount();
                 // Entities are grouped by the Revit id read from the drawing, so one element's
                 // many entities land in one group.
-                pElements.LstGroupedEntites = new List<PlanViewElements.GroupedEntites>();
+                pElements.LstGroupedEntities = new List<PlanViewElements.GroupedEntities>();
                 for (int i = 0; i < nLineCount; i++)
                 {
                     string refId = m_DwgExporter.GetEntitysRevitId(i);

@@ -30,7 +30,7 @@ namespace BelroVio
         private static readonly string s_SAxis = "semi-axis";
         private static readonly string s_StartAngle = "startangle";
         private static readonly string s_EndAngle = "endangle";
-        private static readonly string s_Clockwish = "clockwise";
+        private static readonly string s_Clockwise = "clockwise";
 
         /// <summary>
         /// Shared counter for the keys of every geometry entry. It is pre-incremented, so the first
@@ -511,14 +511,14 @@ namespace BelroVio
                 jobject.Add(s_EndAngle, angle);
 
                 {
-                    bool blclockwish = false;
+                    bool blClockwise = false;
 
                     // The arc runs from start to end counter-clockwise around its normal, so seen
                     // from above it runs clockwise when the normal points down.
                     if (arc.Normal.Z < 0)
-                        blclockwish = true;
+                        blClockwise = true;
 
-                    jobject.Add(s_Clockwish, blclockwish);
+                    jobject.Add(s_Clockwise, blClockwise);
                 }
             }
 

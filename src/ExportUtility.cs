@@ -99,7 +99,7 @@ namespace BelroVio
             if (File.Exists(strPath)) return strPath;
             string strLibPath = Path.Combine(ConfigString.AutodeskMaterialPath, ConfigString.DefaultMaterialLib, Path.GetFileName(strPath));
             if (File.Exists(strLibPath)) return strLibPath;
-            ExportMonitor.AddAddtionInfo("贴图丢失", strName + "：" + strPath);
+            ExportMonitor.AddAdditionInfo("贴图丢失", strName + "：" + strPath);
             return string.Empty;
         }
 
@@ -154,7 +154,7 @@ namespace BelroVio
             if (category == null) return string.Empty;
             int id = category.Id.IntegerValue;
             if (Enum.IsDefined(typeof(BuiltInCategory), id)) return Enum.GetName(typeof(BuiltInCategory), id);
-            GlobalVars.gLstUnkowCategory.Add(new KeyValuePair<int, string>(id, category.Name));
+            GlobalVars.gLstUnknownCategory.Add(new KeyValuePair<int, string>(id, category.Name));
             return category.Name;
         }
 

@@ -7,6 +7,6 @@ namespace BelroVio
         /// <summary>
         /// Shared for the whole session and never cleared here; duplicate pairs are kept.
         /// </summary>
-        public static List<KeyValuePair<int, string>> gLstUnkowCategory = new List<KeyValuePair<int, string>>();
+        public static List<KeyValuePair<int, string>> gLstUnknownCategory = new List<KeyValuePair<int, string>>();
     }
 }

@@ -76,8 +76,8 @@ namespace BelroVio {
             componentObject.Add(new JProperty("id", strValue));
 
             JArray jar = new JArray();
-            foreach (string strMaterailName in eleData.MaterialNames)
-                jar.Add(strMaterailName);
+            foreach (string strMaterialName in eleData.MaterialNames)
+                jar.Add(strMaterialName);
             componentObject.Add(new JProperty("material", jar));
 
 
@@ -108,11 +108,11 @@ namespace BelroVio {
                 componentObject.Add(new JProperty("maxBoundary", maxBoundary));
             }
             if (eleData.ElementInfo.RemoveAfterGet("LANBERENSolnotec", "LANBERENSolnotec_GroupMember", ref strValue)) {
-                JArray memberJarry = new JArray();
+                JArray memberJArray = new JArray();
                 var MemberIds = strValue.TrimEnd().Split(' ');
                 // Member ids are kept as strings, not parsed.
-                foreach (var memberId in MemberIds) memberJarry.Add(memberId);
-                componentObject.Add(new JProperty("MemberId", memberJarry));
+                foreach (var memberId in MemberIds) memberJArray.Add(memberId);
+                componentObject.Add(new JProperty("MemberId", memberJArray));
             }
 
             //复合结构

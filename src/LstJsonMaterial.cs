@@ -191,12 +191,12 @@ namespace BelroVio {
                     }
                     //Get Material Map
                     strKeyInTree = MaterialTree.MaterialStringConverter.Convert(strSchema, "generic_diffuse_map");
-                    bool boolIsExistMap = GetBitmapSchemaInMatrials(Root.GetChild(strKeyInTree), "map", ref materialObj);
+                    bool boolIsExistMap = GetBitmapSchemaInMaterials(Root.GetChild(strKeyInTree), "map", ref materialObj);
                     //Get bump Map to AOMap
                     strKeyInTree = MaterialTree.MaterialStringConverter.Convert(strSchema, "generic_bump_map");
                     // This overwrites the diffuse-map result, so only the bump map decides whether
                     // aoMapIntensity is read.
-                    boolIsExistMap = GetBitmapSchemaInMatrials(Root.GetChild(strKeyInTree), "aoMap", ref materialObj);
+                    boolIsExistMap = GetBitmapSchemaInMaterials(Root.GetChild(strKeyInTree), "aoMap", ref materialObj);
                     if (boolIsExistMap) {
                         //Get Amient intensity
                         strKeyInTree = MaterialTree.MaterialStringConverter.Convert(strSchema, "generic_bump_amount");
@@ -213,7 +213,7 @@ namespace BelroVio {
                     }
                     //Get Material SpecularMap
                     strKeyInTree = MaterialTree.MaterialStringConverter.Convert(strSchema, "generic_transparency");
-                    boolIsExistMap = GetBitmapSchemaInMatrials(Root.GetChild(strKeyInTree), "specularMap", ref materialObj);
+                    boolIsExistMap = GetBitmapSchemaInMaterials(Root.GetChild(strKeyInTree), "specularMap", ref materialObj);
                 }
                 return true;
             }
@@ -289,7 +289,7 @@ namespace BelroVio {
         /// reached. Only a unified bitmap yields a map. A missing node ends in the catch and
         /// returns false.
         /// </summary>
-        private bool GetBitmapSchemaInMatrials(MaterialTree.Node material, string strKeyInJson, ref JObject materialObj) {
+        private bool GetBitmapSchemaInMaterials(MaterialTree.Node material, string strKeyInJson, ref JObject materialObj) {
             try {
                 var material_AssetSchema = material.GetChild("AssetSchema");
                 string strBitmapSchemaType = material_AssetSchema.content.Value;

@@ -24,7 +24,7 @@ namespace BelroVio
             // Unknown categories are logged and then treated the same as an unmapped key.
             if (cx == -1)
             {
-                ExportMonitor.AddAddtionInfo("未知的材质类别", strSchema);
+                ExportMonitor.AddAdditionInfo("未知的材质类别", strSchema);
                 return "";
             }
             // Only the first matching pair counts, so a repeated key in a category list would

@@ -20,12 +20,12 @@ namespace BelroVio
         /// Entities that share one element id; the id becomes the group's key under "Elements" in
         /// the JSON.
         /// </summary>
-        public class GroupedEntites
+        public class GroupedEntities
         {
             private readonly string _RevitId;
             public string RevitId => _RevitId;
             private List<ExportedEntity> _lstEntities;
-            public GroupedEntites(string strRevitId)
+            public GroupedEntities(string strRevitId)
             {
                 _RevitId = strRevitId;
                 _lstEntities = new List<ExportedEntity>();
@@ -40,7 +40,7 @@ namespace BelroVio
 
         public List<ExportedLineType> LstLineTypes;
         public List<ExportedLayer> LstLayers;
-        public List<GroupedEntites> LstGroupedEntites;
+        public List<GroupedEntities> LstGroupedEntities;
 
         public PlanViewElements()
         {
@@ -110,13 +110,13 @@ namespace BelroVio
             var objElements = new JObject();
             // Group ids must be unique, because adding a second key with the same id to a JObject
             // throws; AddGroupedEntity keeps them unique.
-            for (var i = 0; i < LstGroupedEntites.Count; i++)
+            for (var i = 0; i < LstGroupedEntities.Count; i++)
             {
                 var objGroupEntities = new JObject();
-                for (var j = 0; j < LstGroupedEntites[i].Count; j++)
+                for (var j = 0; j < LstGroupedEntities[i].Count; j++)
                 {
                     var objDwgEleAll = new JObject();
-                    var entity = LstGroupedEntites[i][j];
+                    var entity = LstGroupedEntities[i][j];
                     var objBoundBox = new JObject
                     {
                         {"Min_X", entity._BoundBox.Min_X},
@@ -124,7 +124,7 @@ namespace BelroVio
                         {"Max_X", entity._BoundBox.Max_X},
                         {"Max_Y", entity._BoundBox.Max_Y}
                     };
-                    var objProperity = new JObject
+                    var objProperty = new JObject
                     {
                         {"Type", entity._DwgType},
                         {"Layer", entity._DwgLayer},
@@ -132,7 +132,7 @@ namespace BelroVio
                         {"LineWeight", entity._DwgLineWeight},
                         {"Bound", objBoundBox}
                     };
-                    objDwgEleAll.Add("P", objProperity);
+                    objDwgEleAll.Add("P", objProperty);
                     
                     var path = new JArray();
                     var strokes = new JArray();
@@ -160,7 +160,7 @@ namespace BelroVio
                     objDwgEleAll.Add("G", objGeo);
                     objGroupEntities.Add(j.ToString(), objDwgEleAll);
                 }
-                objElements.Add(LstGroupedEntites[i].RevitId, objGroupEntities);
+                objElements.Add(LstGroupedEntities[i].RevitId, objGroupEntities);
             }
             objRoot.Add("Elements", objElements);
             try
@@ -186,13 +186,13 @@ namespace BelroVio
         /// </summary>
         public void AddGroupedEntity(string strRevitId, ExportedEntity entity)
         {
-            int index = LstGroupedEntites.FindIndex(st => st.RevitId == strRevitId);
+            int index = LstGroupedEntities.FindIndex(st => st.RevitId == strRevitId);
             if (index == -1)
             {
-                LstGroupedEntites.Add(new GroupedEntites(strRevitId));
-                index = LstGroupedEntites.Count - 1;
+                LstGroupedEntities.Add(new GroupedEntities(strRevitId));
+                index = LstGroupedEntities.Count - 1;
             }
-            LstGroupedEntites[index].Add(entity);
+            LstGroupedEntities[index].Add(entity);
         }
     }
 }

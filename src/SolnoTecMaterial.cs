@@ -9,25 +9,25 @@ namespace BelroVio
     /// </summary>
     public class SolnoTecMaterial
     {
-        List<KeyValuePair<string, KeyValuePair<int, List<KeyValuePair< string,string>>>>> _lstMatreialItems;
+        List<KeyValuePair<string, KeyValuePair<int, List<KeyValuePair< string,string>>>>> _lstMaterialItems;
         public string uid { set; get; }
         public List<KeyValuePair<string, KeyValuePair<int, List<KeyValuePair<string, string>>>>> Get()
         {
-            return _lstMatreialItems;
+            return _lstMaterialItems;
         }
         /// <summary>
         /// With an empty name the first entry is returned; any lookup failure, including an unknown
         /// name or an empty list, yields null instead of throwing.
         /// </summary>
-        public List<KeyValuePair<string, string>> GetAssest(string strAssestName="")
+        public List<KeyValuePair<string, string>> GetAsset(string strAssetName="")
         {
             List<KeyValuePair<string, string>> il;
             try
             {
                 // An unknown name gives -1 from FindIndex, which makes the indexer throw and so
                 // lands in the catch below.
-                int ip = (strAssestName == "") ? 0 : _lstMatreialItems.FindIndex(st => st.Key == strAssestName);
-                il = _lstMatreialItems[ip].Value.Value;
+                int ip = (strAssetName == "") ? 0 : _lstMaterialItems.FindIndex(st => st.Key == strAssetName);
+                il = _lstMaterialItems[ip].Value.Value;
 
 
 
@@ -39,14 +39,14 @@ namespace BelroVio
             return il;
         }
         /// <summary>
-        /// Returns the first pair whose key equals strPorp; when none matches, Find returns a
+        /// Returns the first pair whose key equals strProp; when none matches, Find returns a
         /// default pair with null key and value.
         /// </summary>
-        public KeyValuePair<string, string> GetPiece(List<KeyValuePair<string, string>> assest,string strPorp)
+        public KeyValuePair<string, string> GetPiece(List<KeyValuePair<string, string>> asset,string strProp)
         {
             try
             {
-                return assest.Find(st => st.Key == strPorp);
+                return asset.Find(st => st.Key == strProp);
             }
             catch (Exception)
             {
@@ -61,7 +61,7 @@ namespace BelroVio
         {
             try
             {
-                GetAssest().Add(new KeyValuePair<string, string>(strKey,strValue));
+                GetAsset().Add(new KeyValuePair<string, string>(strKey,strValue));
                 return true;
             }
             catch (Exception)
@@ -71,7 +71,7 @@ namespace BelroVio
         }
         public SolnoTecMaterial()
             {
-            _lstMatreialItems = new List<KeyValuePair<string, KeyValuePair<int, List<KeyValuePair<string, string>>>>>();
+            _lstMaterialItems = new List<KeyValuePair<string, KeyValuePair<int, List<KeyValuePair<string, string>>>>>();
             }
     }
 }

@@ -250,11 +250,11 @@ namespace BelroVio
                     strChildName = MaterialTree.MaterialStringConverter.Convert(strMatType, "generic_diffuse_map");
                     // The diffuse result is overwritten at once; only the bump map result decides
                     // whether aoMapIntensity is written.
-                    bool bGetAo = GetBitmapSchemaInMatrials(rootMat.GetChild(strChildName), "map", ref materialObj);
+                    bool bGetAo = GetBitmapSchemaInMaterials(rootMat.GetChild(strChildName), "map", ref materialObj);
 
                     //Get product material bump map(ao map) image info, maybe null
                     strChildName = MaterialTree.MaterialStringConverter.Convert(strMatType, "generic_bump_map");
-                    bGetAo = GetBitmapSchemaInMatrials(rootMat.GetChild(strChildName), "aoMap", ref materialObj);
+                    bGetAo = GetBitmapSchemaInMaterials(rootMat.GetChild(strChildName), "aoMap", ref materialObj);
 
                     //Get product ao map intensity
                     if (bGetAo)
@@ -275,7 +275,7 @@ namespace BelroVio
 
                     //Get product material transparency image info in matreails generic_transparency slot, maybe null
                     strChildName = MaterialTree.MaterialStringConverter.Convert(strMatType, "generic_transparency");
-                    bGetAo = GetBitmapSchemaInMatrials(rootMat.GetChild(strChildName), "specularMap", ref materialObj);
+                    bGetAo = GetBitmapSchemaInMaterials(rootMat.GetChild(strChildName), "specularMap", ref materialObj);
                 }
 
                 return true;
@@ -368,7 +368,7 @@ namespace BelroVio
         /// schema. Only a UnifiedBitmapSchema produces an image, and a missing child ends up in the
         /// catch, which returns false.
         /// </summary>
-        private static bool GetBitmapSchemaInMatrials(MaterialTree.Node material, string strKeyInJson, ref JObject materialObj)
+        private static bool GetBitmapSchemaInMaterials(MaterialTree.Node material, string strKeyInJson, ref JObject materialObj)
         {
             try
             {

@@ -87,7 +87,7 @@ namespace BelroVio.Tests
             ElementAttributes attributes = ExportUtility.GetElementProperties(doc, group, true);
             Assert.True(attributes.Get(ConfigString.ElementSolnoTecGroup, ConfigString.ElementCategory, ref value));
             Assert.Equal("Custom Groups", value);
-            Assert.Contains(new KeyValuePair<int, string>(4242, "Custom Groups"), GlobalVars.gLstUnkowCategory);
+            Assert.Contains(new KeyValuePair<int, string>(4242, "Custom Groups"), GlobalVars.gLstUnknownCategory);
             Assert.True(attributes.Get(ConfigString.ElementSolnoTecGroup, ConfigString.ElementModelGroupIds, ref value));
             Assert.Equal("5 7", value);
             Assert.False(attributes.IsExistAttribute(ConfigString.ElementSolnoTecGroup, ConfigString.ElementBoundingBox));

@@ -7,20 +7,20 @@ namespace BelroVio
     /// <summary>
     /// 材质颜色信息收集器
     /// </summary>
-    public class MaterialInfoCollecter
+    public class MaterialInfoCollector
     {
         private MaterialTree materialTree;
         public MaterialTree Get()
         {
             return materialTree;
         }
-        public MaterialInfoCollecter(Document doc, Autodesk.Revit.DB.ElementId materialId, string strUID)
+        public MaterialInfoCollector(Document doc, Autodesk.Revit.DB.ElementId materialId, string strUID)
         {
             materialTree = new MaterialTree() { Uid = strUID};
             // An invalid id gives a tree holding only the Uid and any values added later.
             if (materialId == Autodesk.Revit.DB.ElementId.InvalidElementId)
                 return ;
-            Autodesk.Revit.DB.Visual.Asset asset = InitMaterialAssest(doc, materialId);
+            Autodesk.Revit.DB.Visual.Asset asset = InitMaterialAsset(doc, materialId);
             if (asset != null)
             {
                 MaterialTree.Node rootNode = materialTree.GetRoot();
@@ -51,7 +51,7 @@ namespace BelroVio
         {
             materialTree.GetRoot().AddChild().SetKeyValue("SOLNOTEC_transparency", dTransparency.ToString());
         }
-        protected Autodesk.Revit.DB.Visual.Asset InitMaterialAssest(Document doc, Autodesk.Revit.DB.ElementId materialId)
+        protected Autodesk.Revit.DB.Visual.Asset InitMaterialAsset(Document doc, Autodesk.Revit.DB.ElementId materialId)
         {
             Material material = doc.GetElement(materialId) as Material;
             if (material != null)
@@ -98,7 +98,7 @@ namespace BelroVio
                 MaterialTree.Node tempNode = treeNode.AddChild();
 
                 Autodesk.Revit.DB.Visual.AssetProperty aProperty = asset[i];
-                if (!IsAssest(aProperty.Type))
+                if (!IsAsset(aProperty.Type))
                 {
                     tempNode.Type = "pice";
                     ReadAssetProperty(aProperty, ref tempNode);
@@ -119,7 +119,7 @@ namespace BelroVio
                     MaterialTree.Node subTreeNode = tempNode.AddChild();
                     subTreeNode.Type = "ConnectedPropertie";
 
-                    if ( !IsAssest(aConnectedProperty.Type))
+                    if ( !IsAsset(aConnectedProperty.Type))
                     {
                         ReadAssetProperty(aConnectedProperty, ref subTreeNode);
                     }
@@ -214,7 +214,7 @@ namespace BelroVio
         /// Only asset-type properties, such as connected sub-assets, are treated as nested assets to
         /// recurse into.
         /// </summary>
-        protected static bool IsAssest(Autodesk.Revit.DB.Visual.AssetPropertyType type)
+        protected static bool IsAsset(Autodesk.Revit.DB.Visual.AssetPropertyType type)
         {
             if (type == Autodesk.Revit.DB.Visual.AssetPropertyType.Asset)
             {

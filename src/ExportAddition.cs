@@ -10,18 +10,18 @@ using Material = Autodesk.Revit.DB.Material;
 namespace BelroVio
 {
     /// <summary>
-    /// Exports categories listed in ExportMonitor.lstElementAddtionExport by reading each element's
+    /// Exports categories listed in ExportMonitor.lstElementAdditionExport by reading each element's
     /// geometry directly. It repeats the begin/instance/material/polymesh/end call sequence of the
     /// render-based context, so ExportDeacon sees the same event order from both paths.
     /// </summary>
-    class ExportAddtion
+    class ExportAddition
     {
         private ExportDeacon m_exportDeacon;
         private Stack<RevitElement> m_StackRevitElement;
         private IList<Element> m_FoundElements;
         private Options m_expOpt;
 
-        public ExportAddtion(Document doc, ExportDeacon exportDeacon)
+        public ExportAddition(Document doc, ExportDeacon exportDeacon)
         {
             m_exportDeacon = exportDeacon;
             // Points the shared deacon at the document being walked; for a link this is the linked
@@ -65,7 +65,7 @@ namespace BelroVio
 
         private bool Start()
         {
-            foreach (BuiltInCategory builtInCategory in ExportMonitor.lstElementAddtionExport)
+            foreach (BuiltInCategory builtInCategory in ExportMonitor.lstElementAdditionExport)
             {
                 IList<Element> _eles = new FilteredElementCollector(m_exportDeacon.doc).WhereElementIsNotElementType().OfCategory(builtInCategory).ToElements();
                 foreach (Element ele in _eles)
