@@ -12,21 +12,21 @@ namespace BelroVio
     /// <summary>
     /// Exports categories listed in ExportMonitor.lstElementAdditionExport by reading each element's
     /// geometry directly. It repeats the begin/instance/material/polymesh/end call sequence of the
-    /// render-based context, so ExportDeacon sees the same event order from both paths.
+    /// render-based context, so ExportHandler sees the same event order from both paths.
     /// </summary>
     class ExportAddition
     {
-        private ExportDeacon m_exportDeacon;
+        private ExportHandler m_exportHandler;
         private Stack<RevitElement> m_StackRevitElement;
         private IList<Element> m_FoundElements;
         private Options m_expOpt;
 
-        public ExportAddition(Document doc, ExportDeacon exportDeacon)
+        public ExportAddition(Document doc, ExportHandler exportHandler)
         {
-            m_exportDeacon = exportDeacon;
+            m_exportHandler = exportHandler;
             // Points the shared deacon at the document being walked; for a link this is the linked
             // document.
-            m_exportDeacon.doc = doc;
+            m_exportHandler.doc = doc;
             m_StackRevitElement = new Stack<RevitElement>();
             m_FoundElements = new List<Element>();
         }
@@ -67,7 +67,7 @@ namespace BelroVio
         {
             foreach (BuiltInCategory builtInCategory in ExportMonitor.lstElementAdditionExport)
             {
-                IList<Element> _eles = new FilteredElementCollector(m_exportDeacon.doc).WhereElementIsNotElementType().OfCategory(builtInCategory).ToElements();
+                IList<Element> _eles = new FilteredElementCollector(m_exportHandler.doc).WhereElementIsNotElementType().OfCategory(builtInCategory).ToElements();
                 foreach (Element ele in _eles)
                 {
                     // Unplaced rooms have no geometry and are skipped.
@@ -85,13 +85,13 @@ namespace BelroVio
                 ComputeReferences = true,
                 IncludeNonVisibleObjects = false
             };
-            if (m_exportDeacon.doc.ActiveView != null) m_expOpt.View = m_exportDeacon.doc.ActiveView;
+            if (m_exportHandler.doc.ActiveView != null) m_expOpt.View = m_exportHandler.doc.ActiveView;
             return true;
         }
 
         private void Finish()
         {
-            m_exportDeacon.OnFinish();
+            m_exportHandler.OnFinish();
         }
 
         private bool IsCanceled()
@@ -101,7 +101,7 @@ namespace BelroVio
 
         private RenderNodeAction OnElementBegin(Element ele)
         {
-            RenderNodeAction renderNodeAction = m_exportDeacon.OnElementBegin(ele, out var eleData, false);
+            RenderNodeAction renderNodeAction = m_exportHandler.OnElementBegin(ele, out var eleData, false);
             m_StackRevitElement.Push(eleData);
             return renderNodeAction;
         }
@@ -109,7 +109,7 @@ namespace BelroVio
         private void OnElementEnd(Element ele)
         {
             RevitElement eleData = m_StackRevitElement.Pop();
-            if (!m_exportDeacon.OnElementEnd(ele, ref eleData, false))
+            if (!m_exportHandler.OnElementEnd(ele, ref eleData, false))
                 return;
             if (ExportMonitor.EndElement())
             {
@@ -120,13 +120,13 @@ namespace BelroVio
 
         private RenderNodeAction OnInstanceBegin(EleInstanceNode node)
         {
-            return m_exportDeacon.OnInstanceBegin(node);
+            return m_exportHandler.OnInstanceBegin(node);
         }
 
         private void OnInstanceEnd(EleInstanceNode node)
         {
             RevitElement eleData = m_StackRevitElement.Peek();
-            m_exportDeacon.OnInstanceEnd(node, ref eleData);
+            m_exportHandler.OnInstanceEnd(node, ref eleData);
         }
 
         /// <summary>
@@ -164,7 +164,7 @@ namespace BelroVio
             ParseGeoObject(geometry, ref lstGeoObject);
             if (lstGeoObject.Count == 0)
                 return;
-            Material material = ParseElementMaterial(m_exportDeacon.doc, ele);
+            Material material = ParseElementMaterial(m_exportHandler.doc, ele);
             foreach (GeometryObject geoObj in lstGeoObject)
             {
                 // Only objects of exact type Solid are meshed; ParseGeoObject has already dropped
@@ -181,7 +181,7 @@ namespace BelroVio
                         // A face's own material wins; otherwise the element-level material from
                         // ParseElementMaterial is used, which may be null.
                         if (face.MaterialElementId != ElementId.InvalidElementId)
-                            mat = m_exportDeacon.doc.GetElement(face.MaterialElementId) as Material;
+                            mat = m_exportHandler.doc.GetElement(face.MaterialElementId) as Material;
                         if (mat == null)
                             mat = material;
                         OnMaterial(mat);
@@ -259,7 +259,7 @@ namespace BelroVio
         private void OnMaterial(Material material)
         {
             RevitElement eleData = m_StackRevitElement.Peek();
-            m_exportDeacon.OnMaterial(material, ref eleData);
+            m_exportHandler.OnMaterial(material, ref eleData);
         }
         
         /// <summary>
@@ -337,7 +337,7 @@ namespace BelroVio
                     normalList.Add(normal);
                 }
             }
-            m_exportDeacon.OnPolymesh(pnts, uvs, normalList, faceIndices, ref eleData);
+            m_exportHandler.OnPolymesh(pnts, uvs, normalList, faceIndices, ref eleData);
         }
 
         /// <summary>

@@ -31,7 +31,7 @@ namespace BelroVio
 
             // ExportContext.Finish runs ExportAddition and writes the files.
             DataCenter.Init();
-            CustomExporter exporter = new CustomExporter(doc, new ExportContext(new ExportDeacon(doc)));
+            CustomExporter exporter = new CustomExporter(doc, new ExportContext(new ExportHandler(doc)));
             exporter.Export(view);
 
             new ExportPlanView(doc).Export();

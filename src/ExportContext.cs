@@ -10,13 +10,13 @@ namespace BelroVio
     /// </summary>
     class ExportContext : IExportContext
     {
-        private ExportDeacon m_exportDeacon;
+        private ExportHandler m_exportHandler;
         private Document m_docExporterOld;
         private Stack<RevitElement> m_StackRevitElement;
 
-        public ExportContext(ExportDeacon exportDeacon)
+        public ExportContext(ExportHandler exportHandler)
         {
-            m_exportDeacon = exportDeacon;
+            m_exportHandler = exportHandler;
             m_StackRevitElement = new Stack<RevitElement>();
         }
 
@@ -29,7 +29,7 @@ namespace BelroVio
         {
             // The extra categories have to be exported before the flush, or their data would be
             // left out of the files.
-            ExportAddition exportAddition = new ExportAddition(m_exportDeacon.doc, m_exportDeacon);
+            ExportAddition exportAddition = new ExportAddition(m_exportHandler.doc, m_exportHandler);
             exportAddition.Export();
             
             // flush all export data.
@@ -46,17 +46,17 @@ namespace BelroVio
 
         public RenderNodeAction OnElementBegin(ElementId elementId)
         {
-            Element ele = m_exportDeacon.doc.GetElement(elementId);
-            RenderNodeAction renderNodeAction = m_exportDeacon.OnElementBegin(ele, out var eleData, true);
+            Element ele = m_exportHandler.doc.GetElement(elementId);
+            RenderNodeAction renderNodeAction = m_exportHandler.OnElementBegin(ele, out var eleData, true);
             m_StackRevitElement.Push(eleData);
             return renderNodeAction;
         }
 
         public void OnElementEnd(ElementId elementId)
         {
-            Element ele = m_exportDeacon.doc.GetElement(elementId);
+            Element ele = m_exportHandler.doc.GetElement(elementId);
             RevitElement eleData = m_StackRevitElement.Pop();
-            if (!m_exportDeacon.OnElementEnd(ele, ref eleData, true))
+            if (!m_exportHandler.OnElementEnd(ele, ref eleData, true))
                 return;
             if (ExportMonitor.EndElement())
             {
@@ -68,14 +68,14 @@ namespace BelroVio
         public RenderNodeAction OnInstanceBegin(InstanceNode node)
         {
             EleInstanceNode nd = new EleInstanceNode(node.GetSymbolId(), node.NodeName, node.GetTransform());
-            return m_exportDeacon.OnInstanceBegin(nd);
+            return m_exportHandler.OnInstanceBegin(nd);
         }
 
         public void OnInstanceEnd(InstanceNode node)
         {
             EleInstanceNode nd = new EleInstanceNode(node.GetSymbolId(), node.NodeName, node.GetTransform());
             RevitElement eleData = m_StackRevitElement.Peek();
-            m_exportDeacon.OnInstanceEnd(nd, ref eleData);
+            m_exportHandler.OnInstanceEnd(nd, ref eleData);
         }
 
         public void OnPolymesh(PolymeshTopology polymesh)
@@ -83,7 +83,7 @@ namespace BelroVio
             RevitElement eleData = m_StackRevitElement.Peek();
             // Elements of the ignored category are walked with no data, and their meshes dropped.
             if (eleData == null) return;
-            m_exportDeacon.OnPolymesh(polymesh, ref eleData);
+            m_exportHandler.OnPolymesh(polymesh, ref eleData);
         }
 
         // 关于Face本文档Polymesh是已知的，故此处跳过Face的处理
@@ -100,7 +100,7 @@ namespace BelroVio
         {
             RevitElement eleData = m_StackRevitElement.Peek();
             if (eleData == null) return;
-            m_exportDeacon.OnMaterial(node, ref eleData);
+            m_exportHandler.OnMaterial(node, ref eleData);
         }
 
         public RenderNodeAction OnViewBegin(ViewNode node)
@@ -114,11 +114,11 @@ namespace BelroVio
         {
             // Only one document is saved, so this relies on links not being entered while another
             // link is still open.
-            m_docExporterOld = m_exportDeacon.doc;
+            m_docExporterOld = m_exportHandler.doc;
 
             //to get element's geometry data in link document
-            m_exportDeacon.doc = node.GetDocument();
-            ExportMonitor.UpdateFoundByAPIElementNum(m_exportDeacon.doc);
+            m_exportHandler.doc = node.GetDocument();
+            ExportMonitor.UpdateFoundByAPIElementNum(m_exportHandler.doc);
             ExportMonitor.RvtLinkId = node.GetSymbolId().IntegerValue.ToString();
             ExportMonitor.IsInLinkedFile = true;
             ExportMonitor.LinkTransform = node.GetTransform();
@@ -129,14 +129,14 @@ namespace BelroVio
         {
             // Extra categories of a linked document are exported only the first time AddRevitLink
             // accepts its path, which avoids duplicates when a link is placed more than once.
-            if (ExportMonitor.AddRevitLink(m_exportDeacon.doc.PathName))
+            if (ExportMonitor.AddRevitLink(m_exportHandler.doc.PathName))
             {
-                ExportAddition exportAddition = new ExportAddition(m_exportDeacon.doc, m_exportDeacon);
+                ExportAddition exportAddition = new ExportAddition(m_exportHandler.doc, m_exportHandler);
                 exportAddition.Export();
             }
             // The host document and link state are restored before the render export continues
             // with the host.
-            m_exportDeacon.doc = m_docExporterOld;
+            m_exportHandler.doc = m_docExporterOld;
             ExportMonitor.RvtLinkId = string.Empty;
             ExportMonitor.IsInLinkedFile = false;
             ExportMonitor.LinkTransform = Transform.Identity;

@@ -99,9 +99,9 @@ namespace BelroVio
             bValid = m_DwgExporter.ReadDwgFile(strFilePath + ".dwg");
             if ( bValid )
             {
-                int nLineCount = m_DwgExporter.GetLineTypeCount();
-                pElements.LstLineTypes = new List<ExportedLineType>(nLineCount);
-                for (int i = 0; i < nLineCount; i++)
+                int nCount = m_DwgExporter.GetLineTypeCount();
+                pElements.LstLineTypes = new List<ExportedLineType>(nCount);
+                for (int i = 0; i < nCount; i++)
                 {
                     ExportedLineType lineType = new ExportedLineType();
                     bValid = m_DwgExporter.GetLineTypeByIndex(i, ref lineType);
@@ -109,9 +109,9 @@ namespace BelroVio
                         pElements.LstLineTypes.Add(lineType);
                 }
 
-                nLineCount = m_DwgExporter.GetLayerCount();
-                pElements.LstLayers = new List<ExportedLayer>(nLineCount);
-                for (int i = 0; i < nLineCount; i++)
+                nCount = m_DwgExporter.GetLayerCount();
+                pElements.LstLayers = new List<ExportedLayer>(nCount);
+                for (int i = 0; i < nCount; i++)
                 {
                     ExportedLayer exportLayer = new ExportedLayer();
                     bValid = m_DwgExporter.GetLayerByIndex(i, ref exportLayer);
@@ -119,11 +119,11 @@ namespace BelroVio
                         pElements.LstLayers.Add(exportLayer);
                 }
 
-                nLineCount = m_DwgExporter.GetEntityCount();
+                nCount = m_DwgExporter.GetEntityCount();
                 // Entities are grouped by the Revit id read from the drawing, so one element's
                 // many entities land in one group.
                 pElements.LstGroupedEntities = new List<PlanViewElements.GroupedEntities>();
-                for (int i = 0; i < nLineCount; i++)
+                for (int i = 0; i < nCount; i++)
                 {
                     string refId = m_DwgExporter.GetEntitysRevitId(i);
                     ExportedEntity exportEntity = new ExportedEntity();

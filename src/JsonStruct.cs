@@ -256,7 +256,7 @@ namespace BelroVio
         /// Builds components for elements iStart to iStart+iLength-1; each distinct geometry is
         /// stored once and components refer to it by its position in the geometry list.
         /// </summary>
-        public LstJsonElement(ref lstRevitElement entirData, int iStart, int iLength)
+        public LstJsonElement(ref lstRevitElement lstEleData, int iStart, int iLength)
         {
             components = new List<jsonElementComponents>(iLength);
             geometries = new List<jsonElementGeometrie>(iLength);
@@ -265,7 +265,7 @@ namespace BelroVio
             {
                 int iGeoIndex;
 
-                RevitElement eleData = entirData.ElementAt(index);
+                RevitElement eleData = lstEleData.ElementAt(index);
                 jsonElementGeometrie elementGeo = new jsonElementGeometrie(ref eleData);
 
                 // Linear search through the geometries kept so far, so the cost grows with the
@@ -310,14 +310,14 @@ namespace BelroVio
     public class JsomFormat : IDisposable
     {
         private LstJsonElement _json;
-        public JsomFormat(ref lstRevitElement entirData)
+        public JsomFormat(ref lstRevitElement lstEleData)
         {
-            _json = new LstJsonElement(ref entirData, 0, entirData.Count);
+            _json = new LstJsonElement(ref lstEleData, 0, lstEleData.Count);
         }
 
-        public JsomFormat(ref lstRevitElement entirData, int iStart, int iLength)
+        public JsomFormat(ref lstRevitElement lstEleData, int iStart, int iLength)
         {
-            _json = new LstJsonElement(ref entirData, iStart, iLength);
+            _json = new LstJsonElement(ref lstEleData, iStart, iLength);
         }
 
         /// <summary>

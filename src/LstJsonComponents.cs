@@ -24,10 +24,10 @@ namespace BelroVio {
             JsonFileNum = 1;
         }
 
-        public void Add(RevitElement entirData, int geoIndex) {
+        public void Add(RevitElement eleData, int geoIndex) {
             JObject vert = new JObject();
             // geoIndex is written as the component's "guid", as a string.
-            RevitElement2JsonObject(entirData, geoIndex,ref vert);
+            RevitElement2JsonObject(eleData, geoIndex,ref vert);
             components.Add(vert);
 
             // When the batch is full it is written at once. If the write fails, the batch is kept

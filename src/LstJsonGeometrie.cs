@@ -131,8 +131,8 @@ namespace BelroVio
         /// batch. Only the unflushed batch is searched, so a mesh identical to one already written
         /// gets a new index.
         /// </summary>
-        public int Add(RevitElement entirData) {
-            _jsonElementGeometrie Data = new _jsonElementGeometrie(entirData);
+        public int Add(RevitElement eleData) {
+            _jsonElementGeometrie Data = new _jsonElementGeometrie(eleData);
             int index = -1;
             if ((index = geometries.LastIndexOf(Data)) == -1) {
                 geometries.Add(Data);

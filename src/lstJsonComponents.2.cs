@@ -26,10 +26,10 @@ namespace BelroVio
         /// geoIndex is the global geometry index returned by lstJsonGeometrie.Add and is written as
         /// the component's "guid".
         /// </summary>
-        public static void Add(RevitElement entirData, int geoIndex)
+        public static void Add(RevitElement eleData, int geoIndex)
         {
             JObject property = new JObject();
-            RevitElement2JsonObject(entirData, geoIndex, ref property);
+            RevitElement2JsonObject(eleData, geoIndex, ref property);
             components.Add(property);
             // At 10000 buffered entries the batch is written out and the buffer starts over, so
             // each file holds at most 10000 components.

@@ -150,9 +150,9 @@ namespace BelroVio
         /// Returns a global index: the position in the current batch plus 1000 per file already
         /// written. For example, slot 5 while writing file 3 gives 2005.
         /// </summary>
-        public static int Add(RevitElement entirData)
+        public static int Add(RevitElement eleData)
         {
-            _jsonElementGeometrie jObjEntir = new _jsonElementGeometrie(entirData);
+            _jsonElementGeometrie jObjEntir = new _jsonElementGeometrie(eleData);
             int index = -1;
             // Duplicates are found only within the current unflushed batch; a mesh already written
             // to an earlier file is added again.

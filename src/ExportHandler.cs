@@ -10,7 +10,7 @@ namespace BelroVio
     /// polymesh points, normals, UVs and faces, and material slots shared through
     /// DataCenter.materials.
     /// </summary>
-    internal class ExportDeacon
+    internal class ExportHandler
     {
         #region Property
 
@@ -43,10 +43,10 @@ namespace BelroVio
         /// </summary>
         private Stack<Autodesk.Revit.DB.Transform> m_instanceTransformStack = null;
         /// <summary>
-        /// Constructs an instance of ExportDeacon
+        /// Constructs an instance of ExportHandler
         /// </summary>
         /// <param name="doc">The Revit document.</param>
-        public ExportDeacon(Document doc)
+        public ExportHandler(Document doc)
         {
             m_docExporter = doc;
             // 这两个量向量数组中最少有一个单位阵
@@ -64,14 +64,14 @@ namespace BelroVio
 
         /// <summary>
         /// Returns Skip only for elements ExportMonitor rejects; the ignored category still returns
-        /// Proceed but leaves revitEntire null, so callers must not add geometry to it.
+        /// Proceed but leaves revitElement null, so callers must not add geometry to it.
         /// </summary>
-        public Autodesk.Revit.DB.RenderNodeAction OnElementBegin(Autodesk.Revit.DB.Element element, out RevitElement revitEntire, bool checkElement = true)
+        public Autodesk.Revit.DB.RenderNodeAction OnElementBegin(Autodesk.Revit.DB.Element element, out RevitElement revitElement, bool checkElement = true)
         {
             //输出信息
             ExportMonitor.BeginElement();
 
-            revitEntire = null;
+            revitElement = null;
             if (checkElement && (!ExportMonitor.IsNeedExport(element)))
                 return RenderNodeAction.Skip;
             int categoryId = (element.Category==null)?0:element.Category.GetHashCode();
@@ -79,8 +79,8 @@ namespace BelroVio
             if (categoryId == ignoredCategoryId)
                 return RenderNodeAction.Proceed;
 
-            revitEntire = new RevitElement();
-            revitEntire.InitElementInfo(ExportUtility.GetElementProperties(doc, element, true));
+            revitElement = new RevitElement();
+            revitElement.InitElementInfo(ExportUtility.GetElementProperties(doc, element, true));
             // -1 means no material is active yet; faces added before the first OnMaterial carry
             // -1.
             m_materialIndex = -1;  // 材质序号
@@ -88,10 +88,10 @@ namespace BelroVio
         }
 
         /// <summary>
-        /// The same filter as OnElementBegin must be applied here, otherwise revitEntire may be
+        /// The same filter as OnElementBegin must be applied here, otherwise revitElement may be
         /// null for the ignored category.
         /// </summary>
-        public bool OnElementEnd(Autodesk.Revit.DB.Element element, ref RevitElement revitEntire, bool checkElement = true)
+        public bool OnElementEnd(Autodesk.Revit.DB.Element element, ref RevitElement revitElement, bool checkElement = true)
         {
             if (checkElement && (!ExportMonitor.IsNeedExport(element)))
                 return false;
@@ -104,7 +104,7 @@ namespace BelroVio
             Transform currTransform = ExportMonitor.LinkTransform.Multiply(m_transformStack.Peek());
             // When an instance has already written this key, Add may not replace it; the first
             // matrix written stays.
-            revitEntire.ElementInfo.Add("LANBERENSolnotec", "LANBERENSolnotec_ElementMatrix", ExportUtility.GetMatrixAsString(ref currTransform));
+            revitElement.ElementInfo.Add("LANBERENSolnotec", "LANBERENSolnotec_ElementMatrix", ExportUtility.GetMatrixAsString(ref currTransform));
 
             return true;
         }
@@ -124,7 +124,7 @@ namespace BelroVio
             return RenderNodeAction.Proceed;
         }
 
-        public void OnInstanceEnd(EleInstanceNode node, ref RevitElement entire)
+        public void OnInstanceEnd(EleInstanceNode node, ref RevitElement revitElement)
         {
             if (ExportMonitor.InstanceLevelInElement == 1)
             {
@@ -133,7 +133,7 @@ namespace BelroVio
                 if (ExportMonitor.ElementHasMesh)
                 {
                     Transform currTransform = ExportMonitor.LinkTransform.Multiply(m_transformStack.Peek());
-                    ConvertTransform(currTransform, ref entire);
+                    ConvertTransform(currTransform, ref revitElement);
                 }
                 // Each Push in OnInstanceBegin is matched by exactly one Pop here at the same
                 // level, keeping the identity at the bottom.
@@ -148,40 +148,40 @@ namespace BelroVio
             ExportMonitor.EndInstance();
         }
 
-        public void OnMaterial(MaterialNode node, ref RevitElement revitEntire)
+        public void OnMaterial(MaterialNode node, ref RevitElement revitElement)
         {
-            _OnMaterial(node.MaterialId, node.Transparency, node.Color, node.Glossiness, ref revitEntire);
+            _OnMaterial(node.MaterialId, node.Transparency, node.Color, node.Glossiness, ref revitElement);
         }
         
-        public void OnMaterial(Material material, ref RevitElement revitEntire)
+        public void OnMaterial(Material material, ref RevitElement revitElement)
         {
             if ( material == null)
             {
                 // A null material still creates a slot keyed by -1 color, full opacity and the
                 // invalid id, so its faces get a valid material index.
-                _OnMaterial(ElementId.InvalidElementId, 0, null, 0, ref revitEntire);
+                _OnMaterial(ElementId.InvalidElementId, 0, null, 0, ref revitElement);
             }
             else
             {
                 // Glossiness is fixed at 1 on this path because only the MaterialNode path
                 // provides a real value.
                 _OnMaterial(material.Id, material.Transparency
-                   , material.Color, 1, ref revitEntire);
+                   , material.Color, 1, ref revitElement);
             }
         }
         #endregion ExporterIF methods implementation
 
         #region Tools
 
-        private Transform ConvertTransform(Transform transform, ref RevitElement revitEntire)
+        private Transform ConvertTransform(Transform transform, ref RevitElement revitElement)
         {
             string strValue = ExportUtility.GetMatrixAsString(ref transform);
             // Add returning false means the key already exists; a differing value is reported to
             // ExportMonitor and not overwritten.
-            if (!revitEntire.ElementInfo.Add("LANBERENSolnotec", "LANBERENSolnotec_ElementMatrix", strValue))
+            if (!revitElement.ElementInfo.Add("LANBERENSolnotec", "LANBERENSolnotec_ElementMatrix", strValue))
             {
                 string strOldvalue = string.Empty;
-                revitEntire.ElementInfo.Get("LANBERENSolnotec", "LANBERENSolnotec_ElementMatrix", ref strOldvalue);
+                revitElement.ElementInfo.Get("LANBERENSolnotec", "LANBERENSolnotec_ElementMatrix", ref strOldvalue);
                 if(!strOldvalue.Equals(strValue))
                 {
                     ExportMonitor.AddAdditionInfo("矩阵重复", "发现变换矩阵重复并且新旧矩阵不相同。");
@@ -195,33 +195,33 @@ namespace BelroVio
         /// </summary>
         /// <param name="pts"></param>
         /// <param name="listFacet"></param>
-        private void _OnPolymesh(IList<XYZ> pts, IList<UV> uvs, IList<XYZ> listNormals, IList<TriangleFaceNode> listFacet, ref RevitElement revitEntire)
+        private void _OnPolymesh(IList<XYZ> pts, IList<UV> uvs, IList<XYZ> listNormals, IList<TriangleFaceNode> listFacet, ref RevitElement revitElement)
         {
             // Facet indices are local to this mesh, so they are offset by the points already
             // stored, e.g. 100 existing points turn local index 2 into 102.
-            int startIndex = revitEntire.Points.Count();
+            int startIndex = revitElement.Points.Count();
             foreach (XYZ v in pts)
-                revitEntire.AddPoint(v);
+                revitElement.AddPoint(v);
 
             foreach( XYZ normal in listNormals )
-                revitEntire.AddNormal(normal);
+                revitElement.AddNormal(normal);
 
             foreach (UV uv in uvs)
-                revitEntire.AddUV(uv);
+                revitElement.AddUV(uv);
 
             foreach (TriangleFaceNode t in listFacet)
             {
                 int V1 = startIndex + t.V1;
                 int V2 = startIndex + t.V2;
                 int V3 = startIndex + t.V3;
-                revitEntire.AddFace(new RevitElement.Face(V1, V2, V3, this.m_materialIndex));
+                revitElement.AddFace(new RevitElement.Face(V1, V2, V3, this.m_materialIndex));
             }
             //输出信息
             ExportMonitor.IncFaceNum();
             ExportMonitor.IncMeshNum(listFacet.Count);
         }
 
-        public void OnPolymesh(PolymeshTopology polymesh, ref RevitElement revitEntire)
+        public void OnPolymesh(PolymeshTopology polymesh, ref RevitElement revitElement)
         {
             IList<XYZ> points = polymesh.GetPoints().ToList();
             IList<UV> uvs = polymesh.GetUVs();
@@ -236,12 +236,12 @@ namespace BelroVio
                 points = points.Select(p => m_instanceTransformStack.Peek().OfPoint(p)).ToList();
                 normals = normals.Select(p => m_instanceTransformStack.Peek().OfVector(p)).ToList();
             }
-            this._OnPolymesh(points, uvs, normals, faceIndexs, ref revitEntire);
+            this._OnPolymesh(points, uvs, normals, faceIndexs, ref revitElement);
         }
 
-        public void OnPolymesh(IList<XYZ> pts, IList<UV> uvs, IList<XYZ> listNormals, IList<TriangleFaceNode> listFacet, ref RevitElement revitEntire)
+        public void OnPolymesh(IList<XYZ> pts, IList<UV> uvs, IList<XYZ> listNormals, IList<TriangleFaceNode> listFacet, ref RevitElement revitElement)
         {
-            _OnPolymesh(pts, uvs, listNormals, listFacet, ref revitEntire);
+            _OnPolymesh(pts, uvs, listNormals, listFacet, ref revitElement);
         }
 
         /// <summary>
@@ -250,7 +250,7 @@ namespace BelroVio
         /// <param name="MaterialId"></param>
         /// <param name="dTransparency"></param>
         /// <param name="iGlossiness"></param>
-        public void _OnMaterial(ElementId MaterialId, double dTransparency, Autodesk.Revit.DB.Color color, int iGlossiness, ref RevitElement revitEntire)
+        public void _OnMaterial(ElementId MaterialId, double dTransparency, Autodesk.Revit.DB.Color color, int iGlossiness, ref RevitElement revitElement)
         {
             // 透明度
             dTransparency = 1.0 - dTransparency;
@@ -263,20 +263,20 @@ namespace BelroVio
             // global list once per key.
             if (-1 == (m_materialIndex = DataCenter.materials.MaterialIndex(strIndex)))
             {
-                MaterialInfoCollector matInfoCollModelGenFile = new MaterialInfoCollector(m_docExporter, MaterialId, strIndex);
-                matInfoCollModelGenFile.AddMaterialId(ExportUtility.GetMaterialId(MaterialId));
+                MaterialInfoCollector matInfoCollector = new MaterialInfoCollector(m_docExporter, MaterialId, strIndex);
+                matInfoCollector.AddMaterialId(ExportUtility.GetMaterialId(MaterialId));
                 // Under the realistic visual style the surface color is left out and the
                 // appearance asset is used instead.
                 if (!ExportMonitor.IsRealisticVisualStyle && color != null)
-                    matInfoCollModelGenFile.AddSurfaceColor(color);
-                matInfoCollModelGenFile.AddTransparency(dTransparency);
+                    matInfoCollector.AddSurfaceColor(color);
+                matInfoCollector.AddTransparency(dTransparency);
 
                 // 材质序号
-                DataCenter.materials.Add(matInfoCollModelGenFile.Get());
+                DataCenter.materials.Add(matInfoCollector.Get());
             }
             // The index is the element-local material slot from AddMaterialName, not the global
             // DataCenter index.
-            m_materialIndex = revitEntire.AddMaterialName(strIndex);
+            m_materialIndex = revitElement.AddMaterialName(strIndex);
         }
         #endregion Tools
 
