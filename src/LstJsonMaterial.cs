@@ -206,8 +206,8 @@ namespace BelroVio {
                             // With TryParse, an unparsable amount is skipped and does not end the
                             // conversion.
                             if (double.TryParse(strSchemaKeyValuePair.Value, out aoMapIntensity)) {
-                                var prop_emissiveIntensity = new JProperty("aoMapIntensity", aoMapIntensity);
-                                materialObj.Add(prop_emissiveIntensity);
+                                var prop_aoMapIntensity = new JProperty("aoMapIntensity", aoMapIntensity);
+                                materialObj.Add(prop_aoMapIntensity);
                             }
                         }
                     }
