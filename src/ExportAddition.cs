@@ -24,7 +24,7 @@ namespace BelroVio
         public ExportAddition(Document doc, ExportHandler exportHandler)
         {
             m_exportHandler = exportHandler;
-            // Points the shared deacon at the document being walked; for a link this is the linked
+            // Points the shared handler at the document being walked; for a link this is the linked
             // document.
             m_exportHandler.doc = doc;
             m_StackRevitElement = new Stack<RevitElement>();
